@@ -39,20 +39,20 @@ public class LandafenPlugin : BaseUnityPlugin
     /// </summary>
     internal static readonly List<PatModule> Modules =
     [
-        new PatModule("LastStand", "Last Stand", LastStand.Plugin.Init),
-        new PatModule("CartsCrushEnemies", "Carts Crush Enemies", CartsCrushEnemies.Plugin.Init),
-        new PatModule("SacrificeBomb", "Sacrifice Bomb", SacrificeBomb.Plugin.Init),
-        new PatModule("MultiplierCart", "Multiplier Cart", MultiplierCart.Plugin.Init),
-        new PatModule("ShrinkCart", "Shrink Cart", ShrinkCart.Plugin.Init),
+        // pending new PatModule("LastStand", "Last Stand", LastStand.Plugin.Init),
+        // pending new PatModule("CartsCrushEnemies", "Carts Crush Enemies", CartsCrushEnemies.Plugin.Init),
+        // pending new PatModule("SacrificeBomb", "Sacrifice Bomb", SacrificeBomb.Plugin.Init),
+        // pending new PatModule("MultiplierCart", "Multiplier Cart", MultiplierCart.Plugin.Init),
+        // pending new PatModule("ShrinkCart", "Shrink Cart", ShrinkCart.Plugin.Init),
         new PatModule("FasterStaminaRegen", "Faster Stamina Regen", FasterStaminaRegen.Plugin.Init),
-        new PatModule("ValuablesInEveryRoom", "Valuables In Every Room", ValuablesInEveryRoom.Plugin.Init),
-        new PatModule("ExtractionNoHeightLimit", "Extraction No Height Limit", ExtractionNoHeightLimit.Plugin.Init),
-        new PatModule("ExtractionEnemyWaves", "Extraction Enemy Waves", ExtractionEnemyWaves.Plugin.Init),
-        new PatModule("ValuableDoors", "Valuable Doors", ValuableDoors.Plugin.Init),
-        new PatModule("HandsOffMyLoot", "Hands Off My Loot", HandsOffMyLoot.Plugin.Init),
-        new PatModule("ArenaModes", "Arena Modes", ArenaModes.Plugin.Init),
-        new PatModule("OpenLobby", "Open Lobby", OpenLobby.Plugin.Init),
-        new PatModule("Diagnostics", "Diagnostics", Diagnostics.Plugin.Init),
+        // pending new PatModule("ValuablesInEveryRoom", "Valuables In Every Room", ValuablesInEveryRoom.Plugin.Init),
+        // pending new PatModule("ExtractionNoHeightLimit", "Extraction No Height Limit", ExtractionNoHeightLimit.Plugin.Init),
+        // pending new PatModule("ExtractionEnemyWaves", "Extraction Enemy Waves", ExtractionEnemyWaves.Plugin.Init),
+        // pending new PatModule("ValuableDoors", "Valuable Doors", ValuableDoors.Plugin.Init),
+        // pending new PatModule("HandsOffMyLoot", "Hands Off My Loot", HandsOffMyLoot.Plugin.Init),
+        // pending new PatModule("ArenaModes", "Arena Modes", ArenaModes.Plugin.Init),
+        // pending new PatModule("OpenLobby", "Open Lobby", OpenLobby.Plugin.Init),
+        // pending new PatModule("Diagnostics", "Diagnostics", Diagnostics.Plugin.Init),
     ];
     static bool configDirty;
     static float lastChange;
