@@ -175,9 +175,9 @@ namespace UnityEngine
             if (obj is null || obj.destroyed) return;
             if (obj is GameObject go)
             {
+                go.destroyed = true;
                 foreach (var child in go.transform.children.ToList()) DestroyNow(child.gameObject);
                 foreach (var c in go.components.ToList()) DestroyNow(c);
-                go.destroyed = true;
                 go.transform.parent?.children.Remove(go.transform);
                 objects.Remove(go);
                 return;
