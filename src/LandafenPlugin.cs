@@ -45,7 +45,7 @@ public class LandafenPlugin : BaseUnityPlugin
         // pending new PatModule("MultiplierCart", "Multiplier Cart", MultiplierCart.Plugin.Init),
         // pending new PatModule("ShrinkCart", "Shrink Cart", ShrinkCart.Plugin.Init),
         new PatModule("FasterStaminaRegen", "Faster Stamina Regen", FasterStaminaRegen.Plugin.Init),
-        // pending new PatModule("ValuablesInEveryRoom", "Valuables In Every Room", ValuablesInEveryRoom.Plugin.Init),
+        new PatModule("ValuablesInEveryRoom", "Valuables In Every Room", ValuablesInEveryRoom.Plugin.Init),
         // pending new PatModule("ExtractionNoHeightLimit", "Extraction No Height Limit", ExtractionNoHeightLimit.Plugin.Init),
         // pending new PatModule("ExtractionEnemyWaves", "Extraction Enemy Waves", ExtractionEnemyWaves.Plugin.Init),
         // pending new PatModule("ValuableDoors", "Valuable Doors", ValuableDoors.Plugin.Init),

@@ -15,7 +15,6 @@ using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
-using Landafen.Shared;
 
 namespace Landafen.ValuablesInEveryRoom;
 

@@ -5,7 +5,8 @@
  * actor and raises an event whose receivers include this client on NetworkingClient.EventReceived
  * on the next frame, with the payload unchanged; every send is kept for the driver to read, and
  * the driver can deliver an event from another actor. Instantiate clones a prefab from Resources
- * with a PhotonView and a new ViewID.
+ * with a PhotonView and a new ViewID. PhotonView.RPC runs the method here at once
+ * when its target includes this client.
  */
 using System;
 using System.Collections.Generic;
@@ -188,6 +189,15 @@ namespace Photon.Pun
         public bool IsRoomView => Owner == null;
 
         public static PhotonView Find(int viewID) => PhotonNetwork.views.TryGetValue(viewID, out var v) && v != null ? v : null;
+
+        // Runs the named method at once on this object's scripts when the target includes this
+        // client.
+        public void RPC(string methodName, RpcTarget target, params object[] parameters)
+        {
+            if (target is RpcTarget.Others or RpcTarget.OthersBuffered || (target == RpcTarget.MasterClient && !PhotonNetwork.IsMasterClient)) return;
+            foreach (var script in GetComponents<MonoBehaviour>())
+                script.GetType().GetMethod(methodName, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)?.Invoke(script, parameters);
+        }
 
         void OnDestroy()
         {

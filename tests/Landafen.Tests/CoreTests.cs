@@ -45,8 +45,9 @@ public class CoreTests
 
         string text = PluginFixture.ConfigText();
         Assert.Equal(1, Count(text, "[Faster Stamina Regen - General]"));
+        string section = text.Split("[Faster Stamina Regen - General]")[1].Split("\n[")[0];
         foreach (var key in new[] { "Enabled = ", "Regen Speed Multiplier = ", "Regen Delay Seconds = " })
-            Assert.Equal(1, Count(text, key));
+            Assert.Equal(1, Count(section, key));
     }
 
     [Fact]
