@@ -40,7 +40,7 @@ public class LandafenPlugin : BaseUnityPlugin
     internal static readonly List<PatModule> Modules =
     [
         // pending new PatModule("LastStand", "Last Stand", LastStand.Plugin.Init),
-        // pending new PatModule("CartsCrushEnemies", "Carts Crush Enemies", CartsCrushEnemies.Plugin.Init),
+        new PatModule("CartsCrushEnemies", "Carts Crush Enemies", CartsCrushEnemies.Plugin.Init),
         // pending new PatModule("SacrificeBomb", "Sacrifice Bomb", SacrificeBomb.Plugin.Init),
         // pending new PatModule("MultiplierCart", "Multiplier Cart", MultiplierCart.Plugin.Init),
         // pending new PatModule("ShrinkCart", "Shrink Cart", ShrinkCart.Plugin.Init),

@@ -1,12 +1,14 @@
 /*
- * Stand-in for the game's helper functions: multiplayer means being in a room; whether the run is in
- * a level is the driver's StandIn.Run.InLevel.
+ * Stand-in for the game's helper functions: multiplayer means being in a room; the host is the
+ * master client, or the only player outside a room; whether the run is in a level is the driver's
+ * StandIn.Run.InLevel.
  */
 using Photon.Pun;
 
 public static class SemiFunc
 {
     public static bool IsMultiplayer() => PhotonNetwork.InRoom;
+    public static bool IsMasterClientOrSingleplayer() => !PhotonNetwork.InRoom || PhotonNetwork.IsMasterClient;
     public static bool RunIsLevel() => StandIn.Run.InLevel;
 }
 
