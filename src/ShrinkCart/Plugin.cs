@@ -13,7 +13,6 @@ using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
-using Landafen.Shared;
 using REPOLib.Modules;
 using UnityEngine;
 

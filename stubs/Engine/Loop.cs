@@ -280,6 +280,9 @@ namespace UnityEngine
                         foreach (var item in list) fresh.Add(item != null && map.TryGetValue(item, out var m) ? m : item);
                         f.SetValue(copy, fresh);
                     }
+                    // Sets and dictionaries are not copied by the engine: the clone gets its own.
+                    else if (value is IEnumerable && f.FieldType.IsGenericType && f.FieldType.GetConstructor(Type.EmptyTypes) != null)
+                        f.SetValue(copy, Activator.CreateInstance(f.FieldType));
                     else if (value is Array array && f.FieldType.IsArray)
                     {
                         var fresh = (Array)array.Clone();

@@ -4,5 +4,10 @@
  */
 namespace REPOLib.Modules
 {
-    public static class Items { }
+    public static class Items
+    {
+        // The prefab is spawnable as "Items/<prefab name>" and its item is sold in the shop.
+        public static void RegisterItem(ItemAttributes itemAttributes) =>
+            StandIn.Game.AddItem("Items/" + itemAttributes.gameObject.name, itemAttributes.gameObject);
+    }
 }
