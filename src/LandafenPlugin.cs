@@ -49,7 +49,7 @@ public class LandafenPlugin : BaseUnityPlugin
         // pending new PatModule("ExtractionNoHeightLimit", "Extraction No Height Limit", ExtractionNoHeightLimit.Plugin.Init),
         // pending new PatModule("ExtractionEnemyWaves", "Extraction Enemy Waves", ExtractionEnemyWaves.Plugin.Init),
         // pending new PatModule("ValuableDoors", "Valuable Doors", ValuableDoors.Plugin.Init),
-        // pending new PatModule("HandsOffMyLoot", "Hands Off My Loot", HandsOffMyLoot.Plugin.Init),
+        new PatModule("HandsOffMyLoot", "Hands Off My Loot", HandsOffMyLoot.Plugin.Init),
         // pending new PatModule("ArenaModes", "Arena Modes", ArenaModes.Plugin.Init),
         // pending new PatModule("OpenLobby", "Open Lobby", OpenLobby.Plugin.Init),
         // pending new PatModule("Diagnostics", "Diagnostics", Diagnostics.Plugin.Init),

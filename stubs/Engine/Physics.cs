@@ -2,8 +2,10 @@
  * Stand-in for the game engine's physics, only as far as the plugin's jobs need it: colliders with
  * world bounds (a box collider sized by the driver), a rigidbody that keeps its velocity and takes
  * forces, the collision handed to OnCollisionStay, and a sphere overlap query against the bounds
- * of the scene's colliders. Nothing moves on its own.
+ * of the scene's colliders, and a ray cast against those bounds. Nothing moves on its own.
  */
+using System;
+using System.Collections.Generic;
 using System.Linq;
 
 namespace UnityEngine
@@ -11,11 +13,19 @@ namespace UnityEngine
     public enum ForceMode { Force, Acceleration, Impulse, VelocityChange }
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
 
+    public struct LayerMask
+    {
+        public int value;
+        public static implicit operator int(LayerMask mask) => mask.value;
+        public static implicit operator LayerMask(int bits) => new() { value = bits };
+    }
+
     public class Collider : Component
     {
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
         public virtual Bounds bounds => new(transform.position, Vector3.zero);
+        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
     }
 
     public class BoxCollider : Collider
@@ -28,6 +38,7 @@ namespace UnityEngine
     public class Rigidbody : Component
     {
         public Vector3 linearVelocity { get; set; }
+        public Vector3 angularVelocity { get; set; }
         public bool isKinematic { get; set; }
         public float mass { get; set; } = 1f;
         public Vector3 worldCenterOfMass => transform.position;
@@ -53,8 +64,51 @@ namespace UnityEngine
         public GameObject gameObject => collider.gameObject;
     }
 
+    public struct RaycastHit
+    {
+        public Collider collider { get; internal set; }
+        public float distance { get; internal set; }
+        public Vector3 point { get; internal set; }
+        public Rigidbody rigidbody => collider == null ? null : collider.attachedRigidbody;
+    }
+
     public static class Physics
     {
+        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
+        {
+            var hits = new List<RaycastHit>();
+            var dir = direction.normalized;
+            foreach (var collider in EngineLoop.LiveObjects<Collider>(false))
+            {
+                if (!collider.enabled || (layerMask & (1 << collider.gameObject.layer)) == 0) continue;
+                if (collider.isTrigger && queryTriggerInteraction == QueryTriggerInteraction.Ignore) continue;
+                if (Enter(collider.bounds, origin, dir, out float distance) && distance <= maxDistance)
+                    hits.Add(new RaycastHit { collider = collider, distance = distance, point = origin + dir * distance });
+            }
+            return hits.ToArray();
+        }
+
+        // Where the ray enters the box (0 when it starts inside), by the slab method.
+        static bool Enter(Bounds box, Vector3 origin, Vector3 dir, out float distance)
+        {
+            float near = 0f, far = float.MaxValue;
+            float[] o = { origin.x, origin.y, origin.z }, d = { dir.x, dir.y, dir.z };
+            float[] lo = { box.min.x, box.min.y, box.min.z }, hi = { box.max.x, box.max.y, box.max.z };
+            for (int i = 0; i < 3; i++)
+            {
+                if (MathF.Abs(d[i]) < 1e-8f)
+                {
+                    if (o[i] < lo[i] || o[i] > hi[i]) { distance = 0f; return false; }
+                    continue;
+                }
+                float a = (lo[i] - o[i]) / d[i], b = (hi[i] - o[i]) / d[i];
+                near = MathF.Max(near, MathF.Min(a, b));
+                far = MathF.Min(far, MathF.Max(a, b));
+            }
+            distance = near;
+            return near <= far;
+        }
+
         // Colliders whose bounds the sphere touches, in the order they were made, up to the
         // buffer's length.
         public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask, QueryTriggerInteraction queryTriggerInteraction)

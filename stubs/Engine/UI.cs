@@ -49,6 +49,7 @@ namespace TMPro
         public TextWrappingModes textWrappingMode { get; set; } = TextWrappingModes.Normal;
         public TextOverflowModes overflowMode { get; set; }
         public bool raycastTarget { get; set; } = true;
+        public bool richText { get; set; } = true;
         public float characterSpacing { get; set; }
         public float outlineWidth { get; set; }
         public Color32 outlineColor { get; set; }

@@ -1,8 +1,11 @@
 /*
- * Stand-in for the game's head that a dead player leaves behind (a type that is looked for only).
+ * Stand-in for the game's head that a dead player leaves behind: its physics object and whether it
+ * has been triggered (the player is dead), both private in the game.
  */
 using UnityEngine;
 
 public class PlayerDeathHead : MonoBehaviour
 {
+    PhysGrabObject physGrabObject;
+    internal bool triggered;
 }

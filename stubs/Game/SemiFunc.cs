@@ -1,15 +1,28 @@
 /*
  * Stand-in for the game's helper functions: multiplayer means being in a room; the host is the
  * master client, or the only player outside a room; whether the run is in a level is the driver's
- * StandIn.Run.InLevel.
+ * StandIn.Run.InLevel; whether it is in the shop or the lobby (the truck) is RunManager's current
+ * level; whether a text field takes the keys; the avatar behind a network view id.
  */
 using Photon.Pun;
 
 public static class SemiFunc
 {
+    // Set while a text field (chat, say) takes the keyboard.
+    public static bool textInputActive;
+
     public static bool IsMultiplayer() => PhotonNetwork.InRoom;
     public static bool IsMasterClientOrSingleplayer() => !PhotonNetwork.InRoom || PhotonNetwork.IsMasterClient;
     public static bool RunIsLevel() => StandIn.Run.InLevel;
+    public static bool RunIsShop() => RunManager.instance != null && RunManager.instance.levelCurrent == "Shop";
+    public static bool RunIsLobby() => RunManager.instance != null && RunManager.instance.levelCurrent == "Lobby";
+    public static bool NoTextInputsActive() => !textInputActive;
+
+    public static PlayerAvatar PlayerAvatarGetFromPhotonID(int photonID)
+    {
+        var view = PhotonView.Find(photonID);
+        return view == null ? null : view.GetComponent<PlayerAvatar>();
+    }
 }
 
 namespace StandIn

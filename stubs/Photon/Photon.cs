@@ -174,6 +174,7 @@ namespace Photon.Pun
     {
         int viewId;
         public Player Owner { get; internal set; }
+        public int OwnerActorNr => Owner?.ActorNumber ?? 0;
         public int ViewID
         {
             get => viewId;
@@ -235,6 +236,8 @@ namespace StandIn
         public static Player AddPlayer(int actor, string name) => PhotonNetworkState.room.Players[actor] = new Player(actor, name);
         public static void RemovePlayer(int actor) => PhotonNetworkState.room.Players.Remove(actor);
         public static void SetMaster(int actor) => PhotonNetworkState.room.MasterClientId = actor;
+        // Hands a view to a player of the room (a remote player's avatar, say).
+        public static void SetOwner(PhotonView view, int actor) => view.Owner = PhotonNetworkState.room.Players[actor];
 
         public static IReadOnlyList<(byte code, object content, RaiseEventOptions options)> Sent => PhotonNetwork.sent;
         public static void ClearSent() => PhotonNetwork.sent.Clear();

@@ -1,0 +1,21 @@
+/*
+ * Stand-in for a player's health: health up to the private maxHealth, healing, and a timer of
+ * invincibility that counts down.
+ */
+using UnityEngine;
+
+public class PlayerHealth : MonoBehaviour
+{
+    public int health = 100;
+    int maxHealth = 100;
+    public float invincibleTimer;
+
+    public void HealOther(int healAmount, bool effect) => health = Mathf.Min(health + healAmount, maxHealth);
+
+    public void InvincibleSet(float _time) => invincibleTimer = _time;
+
+    void Update()
+    {
+        if (invincibleTimer > 0f) invincibleTimer -= Time.deltaTime;
+    }
+}
