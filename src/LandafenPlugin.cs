@@ -39,7 +39,7 @@ public class LandafenPlugin : BaseUnityPlugin
     /// </summary>
     internal static readonly List<PatModule> Modules =
     [
-        // pending new PatModule("LastStand", "Last Stand", LastStand.Plugin.Init),
+        new PatModule("LastStand", "Last Stand", LastStand.Plugin.Init),
         new PatModule("CartsCrushEnemies", "Carts Crush Enemies", CartsCrushEnemies.Plugin.Init),
         // pending new PatModule("SacrificeBomb", "Sacrifice Bomb", SacrificeBomb.Plugin.Init),
         new PatModule("MultiplierCart", "Multiplier Cart", MultiplierCart.Plugin.Init),

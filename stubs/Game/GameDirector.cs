@@ -1,6 +1,7 @@
 /*
- * Stand-in for the game director: the state the level is in.
+ * Stand-in for the game director: the state the level is in and the players in the game.
  */
+using System.Collections.Generic;
 using UnityEngine;
 
 public class GameDirector : MonoBehaviour
@@ -9,6 +10,7 @@ public class GameDirector : MonoBehaviour
 
     public static GameDirector instance;
     public gameState currentState;
+    public List<PlayerAvatar> PlayerList = new();
 
     void Awake() => instance = this;
 }

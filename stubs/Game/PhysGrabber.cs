@@ -1,5 +1,6 @@
 /*
- * Stand-in for the local player's grabber: the private layer mask of its grab pass.
+ * Stand-in for a player's grabber: the private layer mask of its grab pass, grab range, throw
+ * strength, grab strength and the strength override it was last given.
  */
 using UnityEngine;
 
@@ -8,5 +9,18 @@ public class PhysGrabber : MonoBehaviour
     public static PhysGrabber instance;
     LayerMask mask = -1;
 
+    public float grabRange = 4f;
+    public float throwStrength = 1f;
+    public float grabStrength = 1f;
+
+    public float grabStrengthOverride;
+    public float grabStrengthOverrideTimer;
+
     void Awake() => instance = this;
+
+    public void OverrideGrabStrength(float _strength, float _time)
+    {
+        grabStrengthOverride = _strength;
+        grabStrengthOverrideTimer = _time;
+    }
 }

@@ -1,7 +1,9 @@
 /*
- * Stand-in for the game's player avatar: its network view, health and revive effects, the private
- * death state (disabled body, death head), and Revive, which brings the body back with 1 health.
+ * Stand-in for the game's player avatar: its network view, health, revive effects, grabber and
+ * tumble, the private state (local, spawned, disabled body, dead, death head, name), Revive, which
+ * brings the body back with 1 health, and the chat lines it sends (kept in order).
  */
+using System.Collections.Generic;
 using Photon.Pun;
 using UnityEngine;
 
@@ -10,8 +12,17 @@ public class PlayerAvatar : MonoBehaviour
     public PhotonView photonView;
     public PlayerHealth playerHealth;
     public PlayerReviveEffects playerReviveEffects;
+    public PhysGrabber physGrabber;
+    bool isLocal;
+    bool spawned;
     bool isDisabled;
+    bool deadSet;
+    string playerName;
     PlayerDeathHead playerDeathHead;
+    PlayerTumble tumble;
+
+    // Driver: every chat line this avatar sent.
+    public readonly List<string> chatSent = new();
 
     public void Revive(bool _revivedByTruck)
     {
@@ -19,4 +30,6 @@ public class PlayerAvatar : MonoBehaviour
         if (playerDeathHead != null) playerDeathHead.triggered = false;
         if (playerHealth != null) playerHealth.health = 1;
     }
+
+    public void ChatMessageSend(string _message, string _target) => chatSent.Add(_message);
 }

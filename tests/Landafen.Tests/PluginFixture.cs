@@ -37,6 +37,8 @@ public sealed class PluginFixture
     public static string ConfigPath => Path.Combine(Paths.ConfigPath, "Landafen.cfg");
     public static string OldStaminaConfig => Path.Combine(Paths.ConfigPath, "FasterStaminaRegen.cfg");
     public const string OldStaminaText = "[General]\n\nRegen Speed Multiplier = 4\n";
+    public static string OldLastStandConfig => Path.Combine(Paths.ConfigPath, "LastStand.cfg");
+    public const string OldLastStandText = "[Voice]\n\nVoice Lines = I donâ€™t know â€” run\n";
 
     public LandafenPlugin Plugin { get; }
 
@@ -45,6 +47,7 @@ public sealed class PluginFixture
         Paths.SetRoot(Path.Combine(GameFolder, "BepInEx"));
         Directory.CreateDirectory(Paths.ConfigPath);
         File.WriteAllText(OldStaminaConfig, OldStaminaText);
+        File.WriteAllText(OldLastStandConfig, OldLastStandText);
         BepInEx.Logging.Logger.Listeners.Add(Log);
 
         var manager = new GameObject("BepInEx_Manager");
