@@ -8,7 +8,6 @@ using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
-using Landafen.Shared;
 using UnityEngine;
 
 namespace Landafen.ValuableDoors;

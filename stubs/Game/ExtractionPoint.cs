@@ -1,11 +1,14 @@
 /*
- * Stand-in for the shop's checkout: the first item of the shopping list, or all of them, is bought
- * (a purchase under its item name) and taken away.
+ * Stand-in for the extraction point, also the shop's checkout: its Start, run by the engine when it
+ * first comes to life; the first item of the shopping list, or all of them, is bought (a purchase
+ * under its item name) and taken away.
  */
 using UnityEngine;
 
 public class ExtractionPoint : MonoBehaviour
 {
+    void Start() { }
+
     public void DestroyTheFirstPhysObjectsInShopList()
     {
         var list = ShopManager.instance.shoppingList;

@@ -1,10 +1,14 @@
 /*
  * Stand-in for the game's helper functions: multiplayer means being in a room; the host is the
- * master client, or the only player outside a room; whether the run is in a level is the driver's
- * StandIn.Run.InLevel; whether it is in the shop or the lobby (the truck) is RunManager's current
+ * master client, or the only player outside a room; whether the run is in a level and its money
+ * (in thousands) are the driver's StandIn.Run.InLevel and StandIn.Run.Currency; the level's
+ * points; whether it is in the shop or the lobby (the truck) is RunManager's current
  * level; whether a text field takes the keys; the avatar behind a network view id.
  */
+using System.Collections.Generic;
+using System.Linq;
 using Photon.Pun;
+using UnityEngine;
 
 public static class SemiFunc
 {
@@ -17,6 +21,14 @@ public static class SemiFunc
     public static bool RunIsShop() => RunManager.instance != null && RunManager.instance.levelCurrent == "Shop";
     public static bool RunIsLobby() => RunManager.instance != null && RunManager.instance.levelCurrent == "Lobby";
     public static bool NoTextInputsActive() => !textInputActive;
+    public static int StatGetRunCurrency() => StandIn.Run.Currency;
+
+    public static List<LevelPoint> LevelPointsGetAll() => Object.FindObjectsByType<LevelPoint>(FindObjectsSortMode.None).ToList();
+
+    // The point furthest from the position, if it is at least minDistance away.
+    public static LevelPoint LevelPointGetFurthestFromPlayer(Vector3 position, float minDistance) =>
+        LevelPointsGetAll().Where(p => Vector3.Distance(p.transform.position, position) >= minDistance)
+            .OrderByDescending(p => Vector3.Distance(p.transform.position, position)).FirstOrDefault();
 
     public static PlayerAvatar PlayerAvatarGetFromPhotonID(int photonID)
     {
@@ -27,9 +39,10 @@ public static class SemiFunc
 
 namespace StandIn
 {
-    /// <summary>The driver's side of the run: whether it is in a level (not a lobby, shop or menu).</summary>
+    /// <summary>The driver's side of the run: whether it is in a level (not a lobby, shop or menu), and its money.</summary>
     public static class Run
     {
         public static bool InLevel;
+        public static int Currency;
     }
 }

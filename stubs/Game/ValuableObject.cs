@@ -1,6 +1,6 @@
 /*
  * Stand-in for the game's valuable, the script on a spawned valuable: its dollar value when priced
- * and now, and whether it was priced yet.
+ * and now, whether it was priced yet, its set dollar value and its physics preset.
  */
 using UnityEngine;
 
@@ -9,4 +9,6 @@ public class ValuableObject : MonoBehaviour
     float dollarValueOriginal;
     float dollarValueCurrent;
     bool dollarValueSet;
+    int dollarValueOverride;
+    PhysAttribute physAttributePreset;
 }
