@@ -41,7 +41,7 @@ public class LandafenPlugin : BaseUnityPlugin
     [
         new PatModule("LastStand", "Last Stand", LastStand.Plugin.Init),
         new PatModule("CartsCrushEnemies", "Carts Crush Enemies", CartsCrushEnemies.Plugin.Init),
-        // pending new PatModule("SacrificeBomb", "Sacrifice Bomb", SacrificeBomb.Plugin.Init),
+        new PatModule("SacrificeBomb", "Sacrifice Bomb", SacrificeBomb.Plugin.Init),
         new PatModule("MultiplierCart", "Multiplier Cart", MultiplierCart.Plugin.Init),
         new PatModule("ShrinkCart", "Shrink Cart", ShrinkCart.Plugin.Init),
         new PatModule("FasterStaminaRegen", "Faster Stamina Regen", FasterStaminaRegen.Plugin.Init),

@@ -9,7 +9,6 @@ using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
-using Landafen.Shared;
 using UnityEngine;
 
 namespace Landafen.SacrificeBomb;

@@ -46,7 +46,7 @@ public class SacrificeController : MonoBehaviour
         else                 candidate = lastCandidate != null && IsBehind(me, lastCandidate) ? lastCandidate : null;
 
         target = candidate;
-        if (target != null && SemiFunc.InputDown(InputKey.Grab))
+        if (target != null && SemiFunc.InputDown(InputKey.Interact))
             StartCoroutine(Sacrifice(me, target));
     }
 

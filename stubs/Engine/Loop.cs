@@ -342,5 +342,7 @@ namespace StandIn
         public static void RegisterResource(string path, UnityEngine.Object asset) => Resources.Register(path, asset);
         /// <summary>Makes an asset (a font, say) known to Resources.FindObjectsOfTypeAll.</summary>
         public static void AddAsset(UnityEngine.Object asset) => EngineLoop.assets.Add(asset);
+        /// <summary>The labels drawn with GUI.Label in the last frame: place, text and colour.</summary>
+        public static IReadOnlyList<(Rect rect, string text, Color color)> Labels => GUI.labels;
     }
 }

@@ -1,7 +1,7 @@
 /*
  * Stand-in for the game engine's physics, only as far as the plugin's jobs need it: colliders with
- * world bounds (a box collider sized by the driver), a rigidbody that keeps its velocity and takes
- * forces, the collision handed to OnCollisionStay, and a sphere overlap query against the bounds
+ * world bounds (a box collider sized by the driver), a rigidbody that keeps its velocity, takes
+ * forces and is moved to a place, the collision handed to OnCollisionStay, and a sphere overlap query against the bounds
  * of the scene's colliders, and a ray cast against those bounds. Nothing moves on its own.
  */
 using System;
@@ -42,6 +42,7 @@ namespace UnityEngine
         public bool isKinematic { get; set; }
         public float mass { get; set; } = 1f;
         public Vector3 worldCenterOfMass => transform.position;
+        public void MovePosition(Vector3 position) => transform.position = position;
 
         public void AddForce(Vector3 force, ForceMode mode)
         {

@@ -1,6 +1,7 @@
 /*
  * Stand-in for the game's enemy: its private links to its health, rigidbody wrapper and stunned
- * state, whether it has that state, and the transform at its centre.
+ * state (health and rigidbody found among its children when it wakes), whether it has that state,
+ * and the transform at its centre.
  */
 using UnityEngine;
 
@@ -12,4 +13,10 @@ public class Enemy : MonoBehaviour
     bool HasStateStunned;
 
     public Transform CenterTransform;
+
+    void Awake()
+    {
+        Health = GetComponentInChildren<EnemyHealth>();
+        Rigidbody = GetComponentInChildren<EnemyRigidbody>();
+    }
 }

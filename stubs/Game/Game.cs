@@ -1,7 +1,8 @@
 /*
  * The game's content for the start and the tests (StandIn.Game, nothing in src/ calls it): the
  * prefabs the game keeps in its Resources, put there as soon as the game is loaded, and the items
- * its shop sells. Prefabs sit in a hidden holder that is kept across scene loads, so they never run.
+ * its shop sells; among the prefabs the explosive items, each with an explosion and its preset, and
+ * the explosion effect. Prefabs sit in a hidden holder that is kept across scene loads, so they never run.
  */
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -37,6 +38,17 @@ namespace StandIn
             item.value = value;
             cart.AddComponent<ItemAttributes>().item = item;
             AddItem(MediumCartPath, cart);
+
+            foreach (var name in new[] { "Item Grenade Explosive", "Item Grenade Duct Taped", "Item Mine Explosive" })
+            {
+                var explosive = new GameObject(name);
+                explosive.transform.SetParent(prefabs.transform, false);
+                explosive.AddComponent<ParticleScriptExplosion>().explosionPreset = ScriptableObject.CreateInstance<ExplosionPreset>();
+                Engine.RegisterResource("Items/" + name, explosive);
+            }
+            var effect = new GameObject("Part Prefab Explosion");
+            effect.transform.SetParent(prefabs.transform, false);
+            Engine.RegisterResource("Effects/Part Prefab Explosion", effect);
         }
 
         /// <summary>Makes a prefab spawnable from Resources and sells its item in the shop.</summary>

@@ -1,8 +1,8 @@
 /*
  * Stand-in for the game's local player controller: the stamina refill values that the game reads
  * in Update, the local player's avatar, jump force and extra jumps, stamina, a speed override, and
- * the effects other objects put on the player (anti-gravity, a push, disabled input), each kept as
- * the value it was given.
+ * the effects other objects put on the player (anti-gravity, a push, disabled input, kinematic body),
+ * each kept as the value it was given, and its rigidbody.
  */
 using UnityEngine;
 
@@ -10,6 +10,7 @@ public class PlayerController : MonoBehaviour
 {
     public static PlayerController instance;
     public PlayerAvatar playerAvatarScript;
+    public Rigidbody rb;
     float sprintRechargeAmount = 2f;
     float sprintRechargeTime = 1f;
 
@@ -24,6 +25,7 @@ public class PlayerController : MonoBehaviour
     public float antiGravityTimer;
     public Vector3 moveForce;
     public float inputDisableTimer;
+    public float kinematicTimer;
 
     void Awake() => instance = this;
 
@@ -40,4 +42,6 @@ public class PlayerController : MonoBehaviour
     public void MoveForce(Vector3 _force) => moveForce += _force;
 
     public void InputDisable(float _time) => inputDisableTimer = _time;
+
+    public void Kinematic(float _time) => kinematicTimer = _time;
 }

@@ -1,6 +1,6 @@
 /*
- * Stand-in for a player's health: health up to the private maxHealth, healing, and a timer of
- * invincibility that counts down.
+ * Stand-in for a player's health: health up to the private maxHealth, healing, hurting (none while
+ * invincible), and a timer of invincibility that counts down.
  */
 using UnityEngine;
 
@@ -13,6 +13,12 @@ public class PlayerHealth : MonoBehaviour
     public void HealOther(int healAmount, bool effect) => health = Mathf.Min(health + healAmount, maxHealth);
 
     public void InvincibleSet(float _time) => invincibleTimer = _time;
+
+    public void Hurt(int _damage, bool _savingGrace)
+    {
+        if (invincibleTimer > 0f) return;
+        health = Mathf.Max(0, health - _damage);
+    }
 
     void Update()
     {

@@ -3,7 +3,8 @@
  * master client, or the only player outside a room; whether the run is in a level and its money
  * (in thousands) are the driver's StandIn.Run.InLevel and StandIn.Run.Currency; the level's
  * points; whether it is in the shop or the lobby (the truck) is RunManager's current
- * level; whether a text field takes the keys; the avatar behind a network view id.
+ * level; whether a text field takes the keys; the avatar behind a network view id; input actions
+ * on their default keys; the nearest enemy.
  */
 using System.Collections.Generic;
 using System.Linq;
@@ -34,6 +35,24 @@ public static class SemiFunc
     {
         var view = PhotonView.Find(photonID);
         return view == null ? null : view.GetComponent<PlayerAvatar>();
+    }
+
+    public static bool InputDown(InputKey key) => key switch
+    {
+        InputKey.Interact => Input.GetKeyDown(KeyCode.E),
+        _ => false,
+    };
+
+    // The stand-in has no walls, so the line-of-sight check always passes.
+    public static Enemy EnemyGetNearest(Vector3 position, float range, bool raycast)
+    {
+        Enemy nearest = null;
+        foreach (var enemy in Object.FindObjectsByType<Enemy>(FindObjectsSortMode.None))
+        {
+            float distance = Vector3.Distance(position, enemy.transform.position);
+            if (distance <= range) { range = distance; nearest = enemy; }
+        }
+        return nearest;
     }
 }
 

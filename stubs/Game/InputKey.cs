@@ -1,0 +1,4 @@
+/*
+ * Stand-in for the game's input actions.
+ */
+public enum InputKey { Interact }
