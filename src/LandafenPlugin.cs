@@ -51,7 +51,7 @@ public class LandafenPlugin : BaseUnityPlugin
         new PatModule("ValuableDoors", "Valuable Doors", ValuableDoors.Plugin.Init),
         new PatModule("HandsOffMyLoot", "Hands Off My Loot", HandsOffMyLoot.Plugin.Init),
         // pending new PatModule("ArenaModes", "Arena Modes", ArenaModes.Plugin.Init),
-        // pending new PatModule("OpenLobby", "Open Lobby", OpenLobby.Plugin.Init),
+        new PatModule("OpenLobby", "Open Lobby", OpenLobby.Plugin.Init),
         // pending new PatModule("Diagnostics", "Diagnostics", Diagnostics.Plugin.Init),
     ];
     static bool configDirty;

@@ -280,6 +280,8 @@ namespace UnityEngine
         public Vector2 anchorMax { get; set; } = new(0.5f, 0.5f);
         public Vector2 pivot { get; set; } = new(0.5f, 0.5f);
         public Vector2 sizeDelta { get; set; } = new(100f, 100f);
+        public Vector2 offsetMin { get; set; }
+        public Vector2 offsetMax { get; set; }
         public Vector2 anchoredPosition { get => localPosition; set => localPosition = new Vector3(value.x, value.y, localPosition.z); }
     }
 

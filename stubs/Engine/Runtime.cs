@@ -136,16 +136,27 @@ namespace UnityEngine.SceneManagement
 {
     public enum LoadSceneMode { Single, Additive }
 
+    // A scene that is loaded gets the next build index the first time; the scene of the objects
+    // kept across loads has none (-1).
     public struct Scene
     {
-        internal Scene(string name) { this.name = name; }
+        internal Scene(string name) { this.name = name; buildIndex = SceneManager.BuildIndex(name); }
         public string name { get; }
+        public int buildIndex { get; }
         public bool IsValid() => name != null;
     }
 
     public static class SceneManager
     {
+        static readonly List<string> built = new();
         static Scene active = new("Main");
+
+        internal static int BuildIndex(string name)
+        {
+            if (name == "DontDestroyOnLoad") return -1;
+            if (!built.Contains(name)) built.Add(name);
+            return built.IndexOf(name);
+        }
         public static event Events.UnityAction<Scene, LoadSceneMode> sceneLoaded;
 
         public static Scene GetActiveScene() => active;

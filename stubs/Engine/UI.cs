@@ -1,6 +1,8 @@
 /*
- * Stand-in for the engine's UI canvas (Canvas, UnityEngine.UI.CanvasScaler) and for TextMeshPro
- * (TMPro): components that only hold the values set on them, which is what the tests read.
+ * Stand-in for the engine's UI canvas (Canvas, UnityEngine.UI.CanvasScaler, UnityEngine.UI.Image)
+ * and for TextMeshPro (TMPro): components that only hold the values set on them, which is what the
+ * tests read. A text's preferred size is half its font size per visible character of its longest
+ * line wide, and its font size per line high.
  */
 using UnityEngine;
 
@@ -23,6 +25,12 @@ namespace UnityEngine.UI
         public ScaleMode uiScaleMode { get; set; }
         public Vector2 referenceResolution { get; set; } = new(800, 600);
         public float matchWidthOrHeight { get; set; }
+    }
+
+    public class Image : MonoBehaviour
+    {
+        public Color color { get; set; } = Color.white;
+        public bool raycastTarget { get; set; } = true;
     }
 }
 
@@ -54,6 +62,14 @@ namespace TMPro
         public float outlineWidth { get; set; }
         public Color32 outlineColor { get; set; }
         public RectTransform rectTransform => transform as RectTransform;
+
+        public Vector2 GetPreferredValues(string text)
+        {
+            string[] lines = System.Text.RegularExpressions.Regex.Replace(text ?? "", "<[^>]*>", "").Split('\n');
+            int longest = 0;
+            foreach (string line in lines) longest = System.Math.Max(longest, line.Length);
+            return new Vector2(longest * fontSize * 0.5f, lines.Length * fontSize);
+        }
     }
 
     public class TextMeshProUGUI : TMP_Text { }

@@ -1,7 +1,8 @@
 /*
  * Stand-in for the game's player avatar: its network view, health, revive effects, grabber and
- * tumble, the private state (local, spawned, disabled body, dead, death head, name), Revive, which
- * brings the body back with 1 health, and the chat lines it sends (kept in order).
+ * tumble, the private state (local, spawned, disabled body, dead, level intro and outro done, death
+ * head, name), Revive, which brings the body back with 1 health, Spawn, which places it, and the
+ * chat lines it sends (kept in order).
  */
 using System.Collections.Generic;
 using Photon.Pun;
@@ -17,6 +18,8 @@ public class PlayerAvatar : MonoBehaviour
     bool spawned;
     bool isDisabled;
     bool deadSet;
+    bool levelAnimationCompleted;
+    bool outroDone;
     string playerName;
     PlayerDeathHead playerDeathHead;
     PlayerTumble tumble;
@@ -24,11 +27,20 @@ public class PlayerAvatar : MonoBehaviour
     // Driver: every chat line this avatar sent.
     public readonly List<string> chatSent = new();
 
+    void Start() { }
+
     public void Revive(bool _revivedByTruck)
     {
         isDisabled = false;
         if (playerDeathHead != null) playerDeathHead.triggered = false;
         if (playerHealth != null) playerHealth.health = 1;
+    }
+
+    public void Spawn(Vector3 position, Quaternion rotation, bool _fromRespawn)
+    {
+        transform.position = position;
+        transform.rotation = rotation;
+        spawned = true;
     }
 
     public void ChatMessageSend(string _message, string _target) => chatSent.Add(_message);

@@ -1,6 +1,6 @@
 /*
  * Stand-in for the game's head that a dead player leaves behind: its physics object and whether it
- * has been triggered (the player is dead), both private in the game.
+ * has been triggered (the player is dead), both private in the game, and the avatar it belongs to.
  */
 using UnityEngine;
 
@@ -8,4 +8,5 @@ public class PlayerDeathHead : MonoBehaviour
 {
     PhysGrabObject physGrabObject;
     internal bool triggered;
+    public PlayerAvatar playerAvatar;
 }

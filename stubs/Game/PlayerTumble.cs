@@ -7,7 +7,7 @@ using UnityEngine;
 
 public class PlayerTumble : MonoBehaviour
 {
-    PlayerAvatar playerAvatar;
+    public PlayerAvatar playerAvatar;
     bool isTumbling;
 
     public bool tumbleOverride;

@@ -1,19 +1,50 @@
 /*
- * Stand-in for the game's run: the current level's name, the private restarting flag, and
- * ResetProgress, which forgets the run's purchases.
+ * Stand-in for the game's run: the current level and the special levels (truck, shops, arenas,
+ * menus), the private restarting flag, ResetProgress, which forgets the run's purchases, and
+ * ChangeLevel. A level change is a restart: it picks the next level (the debug level when one is
+ * set, else the first shop for a shop change and the truck otherwise), marks the run as restarting
+ * and on the next frame loads the "Reload" scene, after which the restart is over.
  */
+using System.Collections;
+using System.Collections.Generic;
+using Photon.Pun;
 using UnityEngine;
 
 public class RunManager : MonoBehaviour
 {
-    public static RunManager instance;
-    public string levelCurrent = "Lobby Menu";
-    bool restarting;
+    public enum ChangeLevelType { Normal, Shop }
 
-    void Awake() => instance = this;
+    public static RunManager instance;
+    public Level levelCurrent;
+    public Level levelLobby, levelLobbyMenu, levelMainMenu, levelSplashScreen;
+    public List<Level> levelShop = new();
+    public List<Level> levelArena = new();
+    bool restarting;
+    Level debugLevel;
+    RunManagerPUN runManagerPUN;
+
+    void Awake()
+    {
+        instance = this;
+        runManagerPUN = GetComponent<RunManagerPUN>();
+    }
 
     public void ResetProgress()
     {
         if (StatsManager.instance != null) StatsManager.instance.items.Clear();
+    }
+
+    public void ChangeLevel(bool _completedLevel, bool _levelFailed, ChangeLevelType _changeLevelType = ChangeLevelType.Normal)
+    {
+        levelCurrent = debugLevel != null ? debugLevel : _changeLevelType == ChangeLevelType.Shop ? levelShop[0] : levelLobby;
+        restarting = true;
+        StartCoroutine(Restart());
+    }
+
+    IEnumerator Restart()
+    {
+        yield return null;
+        PhotonNetwork.LoadLevel("Reload");
+        restarting = false;
     }
 }

@@ -2,9 +2,10 @@
  * Stand-in for the game's helper functions: multiplayer means being in a room; the host is the
  * master client, or the only player outside a room; whether the run is in a level and its money
  * (in thousands) are the driver's StandIn.Run.InLevel and StandIn.Run.Currency; the level's
- * points; whether it is in the shop or the lobby (the truck) is RunManager's current
- * level; whether a text field takes the keys; the avatar behind a network view id; input actions
- * on their default keys; the nearest enemy.
+ * points; whether it is in the shop or the lobby (the truck) is the name of RunManager's current
+ * level; the lobby menu and the arenas are RunManager's levels; whether a text field takes the
+ * keys; the avatar behind a network view id; input actions on their default keys; the nearest
+ * enemy.
  */
 using System.Collections.Generic;
 using System.Linq;
@@ -19,8 +20,10 @@ public static class SemiFunc
     public static bool IsMultiplayer() => PhotonNetwork.InRoom;
     public static bool IsMasterClientOrSingleplayer() => !PhotonNetwork.InRoom || PhotonNetwork.IsMasterClient;
     public static bool RunIsLevel() => StandIn.Run.InLevel;
-    public static bool RunIsShop() => RunManager.instance != null && RunManager.instance.levelCurrent == "Shop";
-    public static bool RunIsLobby() => RunManager.instance != null && RunManager.instance.levelCurrent == "Lobby";
+    public static bool RunIsShop() => RunManager.instance != null && RunManager.instance.levelCurrent != null && RunManager.instance.levelCurrent.name == "Shop";
+    public static bool RunIsLobby() => RunManager.instance != null && RunManager.instance.levelCurrent != null && RunManager.instance.levelCurrent.name == "Lobby";
+    public static bool RunIsLobbyMenu() => RunManager.instance != null && RunManager.instance.levelCurrent != null && RunManager.instance.levelCurrent == RunManager.instance.levelLobbyMenu;
+    public static bool IsLevelArena(Level level) => level != null && RunManager.instance != null && RunManager.instance.levelArena.Contains(level);
     public static bool NoTextInputsActive() => !textInputActive;
     public static int StatGetRunCurrency() => StandIn.Run.Currency;
 

@@ -6,7 +6,9 @@
  * on the next frame, with the payload unchanged; every send is kept for the driver to read, and
  * the driver can deliver an event from another actor. Instantiate clones a prefab from Resources
  * with a PhotonView and a new ViewID. PhotonView.RPC runs the method here at once
- * when its target includes this client.
+ * when its target includes this client, and keeps buffered calls until RemoveBufferedRPCs removes
+ * them. SetRoomOpen opens or closes the room, and the server's confirmation of a close comes at
+ * once (persistentObjectsRoomClosed).
  */
 using System;
 using System.Collections.Generic;
@@ -36,6 +38,7 @@ namespace ExitGames.Client.Photon
 namespace Photon.Realtime
 {
     public enum ReceiverGroup : byte { Others = 0, All = 1, MasterClient = 2 }
+    public enum DisconnectCause { None }
     public enum EventCaching : byte { DoNotCache = 0, AddToRoomCache = 4, AddToRoomCacheGlobal = 5, RemoveFromRoomCache = 6 }
 
     public class RaiseEventOptions
@@ -67,11 +70,13 @@ namespace Photon.Realtime
         public int MasterClientId { get; internal set; }
         public Dictionary<int, Player> Players { get; } = new();
         public int PlayerCount => Players.Count;
+        public Player GetPlayer(int id) => Players.TryGetValue(id, out var p) ? p : null;
     }
 
     public class LoadBalancingClient
     {
         public event Action<EventData> EventReceived;
+        public DisconnectCause DisconnectedCause { get; internal set; }
         internal void Raise(EventData data) => EventReceived?.Invoke(data);
     }
 
@@ -92,6 +97,9 @@ namespace Photon.Pun
         internal static readonly List<(byte code, object content, RaiseEventOptions options)> sent = new();
         internal static readonly Dictionary<int, PhotonView> views = new();
         internal static int nextViewId = 1;
+        // Buffered calls: the view, the method and the caller's actor number.
+        internal static readonly List<(int viewId, string method, int actor)> buffered = new();
+        static bool persistentObjectsRoomClosed;
         static bool hooked;
 
         public static LoadBalancingClient NetworkingClient { get; } = new();
@@ -106,6 +114,26 @@ namespace Photon.Pun
         public static Player[] PlayerList => InRoom ? CurrentRoom.Players.Values.OrderBy(p => p.ActorNumber).ToArray() : new[] { LocalPlayer };
         public static Player[] PlayerListOthers => PlayerList.Where(p => p != LocalPlayer).ToArray();
         public static int ServerTimestamp => (int)(Time.unscaledTime * 1000f);
+        public static string CloudRegion => InRoom ? "eu" : null;
+        public static IEnumerable<PhotonView> PhotonViewCollection => views.Values;
+
+        // One process: no round trip.
+        public static int GetPing() => 0;
+
+        public static void SetRoomOpen(bool open)
+        {
+            if (!InRoom) return;
+            CurrentRoom.IsOpen = open;
+            persistentObjectsRoomClosed = !open;
+        }
+
+        public static bool RemoveBufferedRPCs(int viewId = 0, string methodName = null, int[] callersActorNumbers = null)
+        {
+            if (!IsMasterClient) return false;
+            buffered.RemoveAll(b => (viewId == 0 || b.viewId == viewId) && (methodName == null || b.method == methodName)
+                && (callersActorNumbers == null || callersActorNumbers.Contains(b.actor)));
+            return true;
+        }
 
         internal static void Hook()
         {
@@ -149,6 +177,7 @@ namespace Photon.Pun
             var view = go.GetComponent<PhotonView>() ?? go.AddComponent<PhotonView>();
             view.ViewID = (owner?.ActorNumber ?? 0) * 1000 + nextViewId++;
             view.Owner = owner;
+            view.isRuntimeInstantiated = true;
             return go;
         }
 
@@ -175,6 +204,8 @@ namespace Photon.Pun
         int viewId;
         public Player Owner { get; internal set; }
         public int OwnerActorNr => Owner?.ActorNumber ?? 0;
+        public bool isRuntimeInstantiated;
+        public bool PersistAcrossSceneReset { get; set; }
         public int ViewID
         {
             get => viewId;
@@ -195,6 +226,8 @@ namespace Photon.Pun
         // client.
         public void RPC(string methodName, RpcTarget target, params object[] parameters)
         {
+            if (target is RpcTarget.AllBuffered or RpcTarget.OthersBuffered or RpcTarget.AllBufferedViaServer)
+                PhotonNetwork.buffered.Add((ViewID, methodName, PhotonNetwork.LocalPlayer.ActorNumber));
             if (target is RpcTarget.Others or RpcTarget.OthersBuffered || (target == RpcTarget.MasterClient && !PhotonNetwork.IsMasterClient)) return;
             foreach (var script in GetComponents<MonoBehaviour>())
                 script.GetType().GetMethod(methodName, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)?.Invoke(script, parameters);
@@ -218,6 +251,7 @@ namespace StandIn
         public static void GoOffline()
         {
             PhotonNetworkState.room = null;
+            PhotonNetwork.buffered.Clear();
             PhotonNetworkState.local = new Player(1, PhotonNetworkState.local.NickName);
         }
 
@@ -238,6 +272,8 @@ namespace StandIn
         public static void SetMaster(int actor) => PhotonNetworkState.room.MasterClientId = actor;
         // Hands a view to a player of the room (a remote player's avatar, say).
         public static void SetOwner(PhotonView view, int actor) => view.Owner = PhotonNetworkState.room.Players[actor];
+
+        public static IReadOnlyList<(int viewId, string method, int actor)> Buffered => PhotonNetwork.buffered;
 
         public static IReadOnlyList<(byte code, object content, RaiseEventOptions options)> Sent => PhotonNetwork.sent;
         public static void ClearSent() => PhotonNetwork.sent.Clear();

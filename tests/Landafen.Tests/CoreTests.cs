@@ -82,7 +82,7 @@ public class CoreTests
         var (exit, output) = RunStart(game);
         Assert.Equal(0, exit);
         int n = LandafenPlugin.Modules.Count;
-        Assert.EndsWith("Landafen 1.3.0 loaded " + n + "/" + n + " mods.", output.TrimEnd());
+        Assert.Contains("Landafen 1.3.0 loaded " + n + "/" + n + " mods.", output);
         Assert.Contains("imported your settings from FasterStaminaRegen.cfg", output);
         Assert.Contains("Regen Speed Multiplier = 4", File.ReadAllText(Path.Combine(game, "BepInEx", "config", "Landafen.cfg")));
 

@@ -30,7 +30,9 @@ public class HandsOffMyLootTests
         world = new GameObject("World");
         world.AddComponent<GameManager>().gameMode = 1;
         world.AddComponent<GameDirector>().currentState = GameDirector.gameState.Main;
-        world.AddComponent<RunManager>().levelCurrent = "Shop";
+        var shop = ScriptableObject.CreateInstance<Level>();
+        shop.name = "Shop";
+        world.AddComponent<RunManager>().levelCurrent = shop;
         world.AddComponent<LevelGenerator>().Generated = true;
         world.AddComponent<ShopManager>();
         world.AddComponent<StatsManager>();

@@ -1,8 +1,8 @@
 /*
  * Starts the plugin once per test run, the way the start and the loader do: a game folder in a
  * temporary directory, the loader's root set to its BepInEx/ folder, a listener that keeps every
- * log line, and LandafenPlugin added to the loader's GameObject. An old standalone config is put
- * there first, so the start is a first run that imports it.
+ * log line, the disk log the start keeps, and LandafenPlugin added to the loader's GameObject. An
+ * old standalone config is put there first, so the start is a first run that imports it.
  */
 using System;
 using System.Collections.Generic;
@@ -49,6 +49,7 @@ public sealed class PluginFixture
         File.WriteAllText(OldStaminaConfig, OldStaminaText);
         File.WriteAllText(OldLastStandConfig, OldLastStandText);
         BepInEx.Logging.Logger.Listeners.Add(Log);
+        BepInEx.Logging.Logger.Listeners.Add(new DiskLogListener("LogOutput.log"));
 
         var manager = new GameObject("BepInEx_Manager");
         UnityEngine.Object.DontDestroyOnLoad(manager);
