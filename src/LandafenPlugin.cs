@@ -50,7 +50,7 @@ public class LandafenPlugin : BaseUnityPlugin
         new PatModule("ExtractionEnemyWaves", "Extraction Enemy Waves", ExtractionEnemyWaves.Plugin.Init),
         new PatModule("ValuableDoors", "Valuable Doors", ValuableDoors.Plugin.Init),
         new PatModule("HandsOffMyLoot", "Hands Off My Loot", HandsOffMyLoot.Plugin.Init),
-        // pending new PatModule("ArenaModes", "Arena Modes", ArenaModes.Plugin.Init),
+        new PatModule("ArenaModes", "Arena Modes", ArenaModes.Plugin.Init),
         new PatModule("OpenLobby", "Open Lobby", OpenLobby.Plugin.Init),
         // pending new PatModule("Diagnostics", "Diagnostics", Diagnostics.Plugin.Init),
     ];

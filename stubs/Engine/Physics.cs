@@ -1,8 +1,9 @@
 /*
  * Stand-in for the game engine's physics, only as far as the plugin's jobs need it: colliders with
  * world bounds (a box collider sized by the driver), a rigidbody that keeps its velocity, takes
- * forces and is moved to a place, the collision handed to OnCollisionStay, and a sphere overlap query against the bounds
- * of the scene's colliders, and a ray cast against those bounds. Nothing moves on its own.
+ * forces and is moved to a place, the collision handed to OnCollisionStay, a sphere overlap query
+ * against the bounds of the scene's colliders, a ray cast against those bounds, and the world's
+ * gravity. Nothing moves on its own.
  */
 using System;
 using System.Collections.Generic;
@@ -37,6 +38,7 @@ namespace UnityEngine
 
     public class Rigidbody : Component
     {
+        public Vector3 position { get => transform.position; set => transform.position = value; }
         public Vector3 linearVelocity { get; set; }
         public Vector3 angularVelocity { get; set; }
         public bool isKinematic { get; set; }
@@ -75,6 +77,8 @@ namespace UnityEngine
 
     public static class Physics
     {
+        public static Vector3 gravity { get; set; } = new(0f, -9.81f, 0f);
+
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
             var hits = new List<RaycastHit>();

@@ -1,14 +1,18 @@
 /*
- * Stand-in for the engine's lights, cameras and particles. Light and ParticleSystem only hold the
- * values set on them (a system also knows whether it is playing); Camera.main is the first live
- * camera tagged "MainCamera", and WorldToViewportPoint projects through its field of view.
+ * Stand-in for the engine's lights, cameras, particles, renderers and materials. Light,
+ * ParticleSystem, Renderer (its bounds and its own material) and Material (keywords and colours)
+ * only hold the values set on them (a system also knows whether it is playing); Camera.main is the
+ * first live camera tagged "MainCamera", and WorldToViewportPoint projects through its field of
+ * view; ColorUtility gives a colour's hex text.
  */
 using System;
+using System.Collections.Generic;
 using System.Linq;
 
 namespace UnityEngine
 {
     public enum LightType { Spot, Directional, Point }
+    public enum LightShadows { None, Hard, Soft }
     public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
 
     public sealed class Light : Behaviour
@@ -17,6 +21,38 @@ namespace UnityEngine
         public Color color { get; set; } = Color.white;
         public float range { get; set; } = 10f;
         public float intensity { get; set; } = 1f;
+        public LightShadows shadows { get; set; }
+    }
+
+    public class Material : Object
+    {
+        readonly HashSet<string> keywords = new();
+        readonly Dictionary<string, Color> colors = new();
+
+        public void EnableKeyword(string keyword) => keywords.Add(keyword);
+        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
+        public void SetColor(string name, Color value) => colors[name] = value;
+        public Color GetColor(string name) => colors.TryGetValue(name, out var c) ? c : Color.black;
+    }
+
+    public class Renderer : Component
+    {
+        Material instance;
+
+        public Bounds bounds { get; set; }
+        // Each renderer gets its own material the first time it is read.
+        public Material material { get => instance ??= new Material(); set => instance = value; }
+    }
+
+    public class MeshRenderer : Renderer { }
+
+    public static class ColorUtility
+    {
+        public static string ToHtmlStringRGB(Color color)
+        {
+            Color32 c = color;
+            return c.r.ToString("X2") + c.g.ToString("X2") + c.b.ToString("X2");
+        }
     }
 
     public sealed class Camera : Behaviour

@@ -1,9 +1,14 @@
 /*
- * Stand-in for an item that can sit in an inventory slot: the private isEquipped.
+ * Stand-in for an item that can sit in an inventory slot: the private isEquipped, and
+ * RequestEquip, which asks for a slot.
  */
 using UnityEngine;
 
 public class ItemEquippable : MonoBehaviour
 {
     bool isEquipped;
+
+    public void RequestEquip(int spot, int requestingPlayerId)
+    {
+    }
 }

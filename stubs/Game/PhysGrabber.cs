@@ -1,6 +1,7 @@
 /*
  * Stand-in for a player's grabber: the private layer mask of its grab pass, grab range, throw
- * strength, grab strength and the strength override it was last given.
+ * strength, grab strength and the strength override it was last given; whether it holds something
+ * and what, the object it is made to grab for a while, and the calls that make it grab or let go.
  */
 using UnityEngine;
 
@@ -16,11 +17,28 @@ public class PhysGrabber : MonoBehaviour
     public float grabStrengthOverride;
     public float grabStrengthOverrideTimer;
 
+    public bool grabbed;
+    PhysGrabObject grabbedPhysGrabObject;
+    float overrideGrabTimer;
+    PhysGrabObject overrideGrabTarget;
+
     void Awake() => instance = this;
 
     public void OverrideGrabStrength(float _strength, float _time)
     {
         grabStrengthOverride = _strength;
         grabStrengthOverrideTimer = _time;
+    }
+
+    public void OverrideGrab(PhysGrabObject target, float time, bool grabRelease)
+    {
+    }
+
+    public void OverrideAlwaysGrabbable(float time)
+    {
+    }
+
+    public void ReleaseObject(int photonViewID)
+    {
     }
 }

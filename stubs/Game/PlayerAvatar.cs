@@ -1,8 +1,8 @@
 /*
- * Stand-in for the game's player avatar: its network view, health, revive effects, grabber and
- * tumble, the private state (local, spawned, disabled body, dead, level intro and outro done, death
- * head, name), Revive, which brings the body back with 1 health, Spawn, which places it, and the
- * chat lines it sends (kept in order).
+ * Stand-in for the game's player avatar: the local one as instance, its network view, health,
+ * revive effects, grabber and tumble, the private state (local, spawned, disabled body, dead, level
+ * intro and outro done, death head, name, Steam id), Revive, which brings the body back with 1
+ * health, Spawn, which places it, PlayerDeath, and the chat lines it sends (kept in order).
  */
 using System.Collections.Generic;
 using Photon.Pun;
@@ -10,17 +10,20 @@ using UnityEngine;
 
 public class PlayerAvatar : MonoBehaviour
 {
+    public static PlayerAvatar instance;
+
     public PhotonView photonView;
     public PlayerHealth playerHealth;
     public PlayerReviveEffects playerReviveEffects;
     public PhysGrabber physGrabber;
     bool isLocal;
     bool spawned;
-    bool isDisabled;
-    bool deadSet;
+    internal bool isDisabled;
+    internal bool deadSet;
     bool levelAnimationCompleted;
     bool outroDone;
     string playerName;
+    internal string steamID;
     PlayerDeathHead playerDeathHead;
     PlayerTumble tumble;
 
@@ -41,6 +44,10 @@ public class PlayerAvatar : MonoBehaviour
         transform.position = position;
         transform.rotation = rotation;
         spawned = true;
+    }
+
+    public void PlayerDeath(int enemyIndex)
+    {
     }
 
     public void ChatMessageSend(string _message, string _target) => chatSent.Add(_message);

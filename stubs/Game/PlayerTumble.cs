@@ -1,6 +1,6 @@
 /*
  * Stand-in for the game's player tumble (the ragdoll state a player is knocked into): its owner,
- * whether it is tumbling or held open, and the force, torque, stun time, hold time and gravity
+ * its rigidbody, whether it is tumbling or held open, and the force, torque, stun time, hold time and gravity
  * change last put on it.
  */
 using UnityEngine;
@@ -8,6 +8,7 @@ using UnityEngine;
 public class PlayerTumble : MonoBehaviour
 {
     public PlayerAvatar playerAvatar;
+    Rigidbody rb;
     bool isTumbling;
 
     public bool tumbleOverride;

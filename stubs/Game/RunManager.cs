@@ -1,9 +1,11 @@
 /*
  * Stand-in for the game's run: the current level and the special levels (truck, shops, arenas,
- * menus), the private restarting flag, ResetProgress, which forgets the run's purchases, and
- * ChangeLevel. A level change is a restart: it picks the next level (the debug level when one is
- * set, else the first shop for a shop change and the truck otherwise), marks the run as restarting
- * and on the next frame loads the "Reload" scene, after which the restart is over.
+ * menus), how many levels were completed, the private restarting flag, ResetProgress, which
+ * forgets the run's purchases, and ChangeLevel. A level change is a restart: it picks the next
+ * level (the debug level when one is set, else the first shop for a shop change, the lobby menu
+ * for a lobby menu change, the first arena after a failed run and the truck otherwise), marks the
+ * run as restarting and on the next frame loads the "Reload" scene, after which the restart is
+ * over.
  */
 using System.Collections;
 using System.Collections.Generic;
@@ -12,13 +14,14 @@ using UnityEngine;
 
 public class RunManager : MonoBehaviour
 {
-    public enum ChangeLevelType { Normal, Shop }
+    public enum ChangeLevelType { Normal, Shop, LobbyMenu }
 
     public static RunManager instance;
     public Level levelCurrent;
     public Level levelLobby, levelLobbyMenu, levelMainMenu, levelSplashScreen;
     public List<Level> levelShop = new();
     public List<Level> levelArena = new();
+    public int levelsCompleted;
     bool restarting;
     Level debugLevel;
     RunManagerPUN runManagerPUN;
@@ -36,7 +39,8 @@ public class RunManager : MonoBehaviour
 
     public void ChangeLevel(bool _completedLevel, bool _levelFailed, ChangeLevelType _changeLevelType = ChangeLevelType.Normal)
     {
-        levelCurrent = debugLevel != null ? debugLevel : _changeLevelType == ChangeLevelType.Shop ? levelShop[0] : levelLobby;
+        levelCurrent = debugLevel != null ? debugLevel : _changeLevelType == ChangeLevelType.Shop ? levelShop[0]
+            : _changeLevelType == ChangeLevelType.LobbyMenu ? levelLobbyMenu : _levelFailed ? levelArena[0] : levelLobby;
         restarting = true;
         StartCoroutine(Restart());
     }

@@ -5,7 +5,8 @@
  * points; whether it is in the shop or the lobby (the truck) is the name of RunManager's current
  * level; the lobby menu and the arenas are RunManager's levels; whether a text field takes the
  * keys; the avatar behind a network view id; input actions on their default keys; the nearest
- * enemy.
+ * enemy. Also the players, whether a level is a shop, a player's Steam id, and the save calls (the
+ * save level and the save file kept by StatsManager).
  */
 using System.Collections.Generic;
 using System.Linq;
@@ -24,6 +25,17 @@ public static class SemiFunc
     public static bool RunIsLobby() => RunManager.instance != null && RunManager.instance.levelCurrent != null && RunManager.instance.levelCurrent.name == "Lobby";
     public static bool RunIsLobbyMenu() => RunManager.instance != null && RunManager.instance.levelCurrent != null && RunManager.instance.levelCurrent == RunManager.instance.levelLobbyMenu;
     public static bool IsLevelArena(Level level) => level != null && RunManager.instance != null && RunManager.instance.levelArena.Contains(level);
+    public static bool IsLevelShop(Level level) => RunManager.instance != null && RunManager.instance.levelShop.Contains(level);
+    public static List<PlayerAvatar> PlayerGetAll() => Object.FindObjectsByType<PlayerAvatar>(FindObjectsSortMode.None).ToList();
+    public static string PlayerGetSteamID(PlayerAvatar _player) => _player.steamID;
+    public static void SaveFileSave()
+    {
+        if (StatsManager.instance != null) StatsManager.instance.saveFileWrites++;
+    }
+    public static void StatSetSaveLevel(int value)
+    {
+        if (StatsManager.instance != null) StatsManager.instance.saveLevel = value;
+    }
     public static bool NoTextInputsActive() => !textInputActive;
     public static int StatGetRunCurrency() => StandIn.Run.Currency;
 

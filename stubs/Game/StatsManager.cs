@@ -1,6 +1,7 @@
 /*
  * Stand-in for the run's stats: the items the run owns, by instance name ("<item name>/<n>"); a
- * purchase adds one, a removal drops it.
+ * purchase adds one, a removal drops it. Also every item by name, each player's health by Steam
+ * id, the saved level and how many times the save file was written.
  */
 using System.Collections.Generic;
 using UnityEngine;
@@ -10,10 +11,19 @@ public class StatsManager : MonoBehaviour
     public static StatsManager instance;
     public readonly Dictionary<string, string> items = new();
     int bought;
+    public Dictionary<string, Item> itemDictionary = new();
+    public Dictionary<string, int> playerHealth = new();
+    public int saveLevel;
+    public int saveFileWrites;
 
     void Awake() => instance = this;
 
     public void ItemPurchase(string itemName) => items[itemName + "/" + ++bought] = itemName;
 
     public void ItemRemove(string instanceName) => items.Remove(instanceName);
+
+    void OnDestroy()
+    {
+        if (instance == this) instance = null;
+    }
 }

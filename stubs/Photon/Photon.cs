@@ -191,6 +191,11 @@ namespace Photon.Pun
             if (target != null) UnityEngine.Object.Destroy(target);
         }
 
+        public static void Destroy(PhotonView targetView)
+        {
+            if (targetView != null) Destroy(targetView.gameObject);
+        }
+
         public static void LoadLevel(string levelName) => StandIn.Engine.LoadScene(levelName);
     }
 

@@ -1,0 +1,8 @@
+/*
+ * Stand-in for the game's explosive grenade part.
+ */
+using UnityEngine;
+
+public class ItemGrenadeExplosive : MonoBehaviour
+{
+}
