@@ -289,7 +289,7 @@ internal static class HotPotato
         }
 
         // A lost prop (gone, or fallen far below its carrier) is replaced before anything else.
-        if (bombPath != null)
+        if (bombPath != null && bombViewId >= 0)
         {
             // A missing prop, or one 12 m or more below its carrier (carrier at y 3, prop at y
             // -9.5), is respawned in front of the carrier.

@@ -1,6 +1,6 @@
 /*
  * Stand-in for an item that can sit in an inventory slot: the private isEquipped, and
- * RequestEquip, which asks for a slot.
+ * RequestEquip, which puts it in one.
  */
 using UnityEngine;
 
@@ -8,7 +8,5 @@ public class ItemEquippable : MonoBehaviour
 {
     bool isEquipped;
 
-    public void RequestEquip(int spot, int requestingPlayerId)
-    {
-    }
+    public void RequestEquip(int spot, int requestingPlayerId) => isEquipped = true;
 }

@@ -5,7 +5,7 @@ using UnityEngine;
 
 public class ItemGrenade : MonoBehaviour
 {
-    public void TickStart()
-    {
-    }
+    public bool isActive;
+
+    public void TickStart() => isActive = true;
 }

@@ -30,8 +30,13 @@ public class PhysGrabber : MonoBehaviour
         grabStrengthOverrideTimer = _time;
     }
 
+    // Grabs the target at once and keeps it for the given time.
     public void OverrideGrab(PhysGrabObject target, float time, bool grabRelease)
     {
+        overrideGrabTarget = target;
+        overrideGrabTimer = time;
+        grabbed = true;
+        grabbedPhysGrabObject = target;
     }
 
     public void OverrideAlwaysGrabbable(float time)
@@ -40,5 +45,7 @@ public class PhysGrabber : MonoBehaviour
 
     public void ReleaseObject(int photonViewID)
     {
+        grabbed = false;
+        grabbedPhysGrabObject = null;
     }
 }

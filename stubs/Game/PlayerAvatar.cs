@@ -2,7 +2,8 @@
  * Stand-in for the game's player avatar: the local one as instance, its network view, health,
  * revive effects, grabber and tumble, the private state (local, spawned, disabled body, dead, level
  * intro and outro done, death head, name, Steam id), Revive, which brings the body back with 1
- * health, Spawn, which places it, PlayerDeath, and the chat lines it sends (kept in order).
+ * health, Spawn, which places it, PlayerDeath, which disables it, and the chat lines it sends
+ * (kept in order).
  */
 using System.Collections.Generic;
 using Photon.Pun;
@@ -48,6 +49,8 @@ public class PlayerAvatar : MonoBehaviour
 
     public void PlayerDeath(int enemyIndex)
     {
+        deadSet = true;
+        isDisabled = true;
     }
 
     public void ChatMessageSend(string _message, string _target) => chatSent.Add(_message);

@@ -1,7 +1,9 @@
 /*
  * Stand-in for the game's network helper: naming an item gives the item behind the view its
- * instance name; the permanent player upgrades, by Steam id.
+ * instance name; the permanent player upgrades, by Steam id, counted in StatsManager (health
+ * also gives 20 more health).
  */
+using System.Collections.Generic;
 using Photon.Pun;
 using UnityEngine;
 
@@ -16,12 +18,31 @@ public class PunManager : MonoBehaviour
         if (item != null) item.instanceName = _name;
     }
 
-    public void UpgradePlayerHealth(string _steamID, int value) { }
-    public void UpgradePlayerEnergy(string _steamID, int value) { }
-    public void UpgradePlayerExtraJump(string _steamID, int value) { }
-    public void UpgradePlayerSprintSpeed(string _steamID, int value) { }
-    public void UpgradePlayerGrabStrength(string _steamID, int value) { }
-    public void UpgradePlayerThrowStrength(string _steamID, int value) { }
-    public void UpgradePlayerGrabRange(string _steamID, int value) { }
-    public void UpgradePlayerTumbleLaunch(string _steamID, int value) { }
+    void Awake() => instance = this;
+
+    // Counts the upgrade in StatsManager; returns the player's new count.
+    int Upgrade(string upgrade, string _steamID, int value)
+    {
+        var counts = StatsManager.instance.playerUpgrades;
+        if (!counts.ContainsKey(upgrade)) counts[upgrade] = new Dictionary<string, int>();
+        return counts[upgrade][_steamID] = counts[upgrade].GetValueOrDefault(_steamID) + value;
+    }
+
+    public int UpgradePlayerHealth(string _steamID, int value)
+    {
+        StatsManager.instance.playerHealth[_steamID] = StatsManager.instance.playerHealth.GetValueOrDefault(_steamID) + 20 * value;
+        return Upgrade("Health", _steamID, value);
+    }
+    public int UpgradePlayerEnergy(string _steamID, int value) => Upgrade("Energy", _steamID, value);
+    public int UpgradePlayerExtraJump(string _steamID, int value) => Upgrade("ExtraJump", _steamID, value);
+    public int UpgradePlayerSprintSpeed(string _steamID, int value) => Upgrade("SprintSpeed", _steamID, value);
+    public int UpgradePlayerGrabStrength(string _steamID, int value) => Upgrade("GrabStrength", _steamID, value);
+    public int UpgradePlayerThrowStrength(string _steamID, int value) => Upgrade("ThrowStrength", _steamID, value);
+    public int UpgradePlayerGrabRange(string _steamID, int value) => Upgrade("GrabRange", _steamID, value);
+    public int UpgradePlayerTumbleLaunch(string _steamID, int value) => Upgrade("TumbleLaunch", _steamID, value);
+
+    void OnDestroy()
+    {
+        if (instance == this) instance = null;
+    }
 }

@@ -3,9 +3,9 @@
  * menus), how many levels were completed, the private restarting flag, ResetProgress, which
  * forgets the run's purchases, and ChangeLevel. A level change is a restart: it picks the next
  * level (the debug level when one is set, else the first shop for a shop change, the lobby menu
- * for a lobby menu change, the first arena after a failed run and the truck otherwise), marks the
- * run as restarting and on the next frame loads the "Reload" scene, after which the restart is
- * over.
+ * for a lobby menu change, the first arena after a failed run and the truck otherwise), sets the
+ * save level for it, marks the run as restarting and on the next frame loads the "Reload" scene,
+ * after which the restart is over.
  */
 using System.Collections;
 using System.Collections.Generic;
@@ -41,6 +41,8 @@ public class RunManager : MonoBehaviour
     {
         levelCurrent = debugLevel != null ? debugLevel : _changeLevelType == ChangeLevelType.Shop ? levelShop[0]
             : _changeLevelType == ChangeLevelType.LobbyMenu ? levelLobbyMenu : _levelFailed ? levelArena[0] : levelLobby;
+        // The level a saved run goes on from: the truck 2, a shop 1, any other 0.
+        SemiFunc.StatSetSaveLevel(levelCurrent == levelLobby ? 2 : levelShop.Contains(levelCurrent) ? 1 : 0);
         restarting = true;
         StartCoroutine(Restart());
     }
