@@ -52,7 +52,7 @@ public class LandafenPlugin : BaseUnityPlugin
         new PatModule("HandsOffMyLoot", "Hands Off My Loot", HandsOffMyLoot.Plugin.Init),
         new PatModule("ArenaModes", "Arena Modes", ArenaModes.Plugin.Init),
         new PatModule("OpenLobby", "Open Lobby", OpenLobby.Plugin.Init),
-        // pending new PatModule("Diagnostics", "Diagnostics", Diagnostics.Plugin.Init),
+        new PatModule("Diagnostics", "Diagnostics", Diagnostics.Plugin.Init),
     ];
     static bool configDirty;
     static float lastChange;

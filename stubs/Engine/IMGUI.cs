@@ -1,7 +1,7 @@
 /*
- * Stand-in for the game engine's immediate-mode GUI and screen: Screen size, Rect, GUIStyle with
- * its text colour, GUI.skin and GUI.Label, which keeps every label drawn in the current frame
- * (text, place and colour) for the driver to read.
+ * Stand-in for the game engine's immediate-mode GUI and screen: Screen size and mode, Rect,
+ * GUIStyle with its text colour, GUI.skin and GUI.Label, which keeps every label drawn in the
+ * current frame (text, place and colour) for the driver to read.
  */
 using System.Collections.Generic;
 
@@ -11,6 +11,7 @@ namespace UnityEngine
     {
         public static int width { get; set; } = 1920;
         public static int height { get; set; } = 1080;
+        public static FullScreenMode fullScreenMode => FullScreenMode.Windowed;
     }
 
     public struct Rect

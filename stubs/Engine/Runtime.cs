@@ -112,7 +112,8 @@ namespace UnityEngine
         public static string unityVersion => "2022.3";
         public static string productName => "Game";
         public static string companyName => "Company";
-        public static string consoleLogPath => "";
+        // The engine's own log file, in the folder the game runs in.
+        public static string consoleLogPath => System.IO.Path.GetFullPath("Player.log");
         public static int targetFrameRate { get; set; } = -1;
 
         internal static void RaiseLog(string condition, string stackTrace, LogType type)

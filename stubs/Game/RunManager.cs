@@ -1,11 +1,11 @@
 /*
  * Stand-in for the game's run: the current level and the special levels (truck, shops, arenas,
- * menus), how many levels were completed, the private restarting flag, ResetProgress, which
- * forgets the run's purchases, and ChangeLevel. A level change is a restart: it picks the next
- * level (the debug level when one is set, else the first shop for a shop change, the lobby menu
- * for a lobby menu change, the first arena after a failed run and the truck otherwise), sets the
- * save level for it, marks the run as restarting and on the next frame loads the "Reload" scene,
- * after which the restart is over.
+ * menus), how many levels were completed, the private restarting flag and scene change state,
+ * ResetProgress, which forgets the run's purchases, and ChangeLevel. A level change is a restart:
+ * it picks the next level (the debug level when one is set, else the first shop for a shop change,
+ * the lobby menu for a lobby menu change, the first arena after a failed run and the truck
+ * otherwise), sets the save level for it, marks the run as restarting and on the next frame loads
+ * the "Reload" scene, after which the restart is over.
  */
 using System.Collections;
 using System.Collections.Generic;
@@ -23,6 +23,9 @@ public class RunManager : MonoBehaviour
     public List<Level> levelArena = new();
     public int levelsCompleted;
     bool restarting;
+    bool waitToChangeScene;
+    int sceneHandoffState;
+    int sessionLeaveState;
     Level debugLevel;
     RunManagerPUN runManagerPUN;
 
