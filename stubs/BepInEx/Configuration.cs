@@ -190,8 +190,6 @@ public class ConfigFile
     {
         if (!CanStore(typeof(T)))
             throw new ArgumentException("Type " + typeof(T).FullName + " can't be stored in a config file");
-        CheckName(section, nameof(section), allowEmpty: true);
-        CheckName(key, nameof(key), allowEmpty: false);
         configDescription ??= new ConfigDescription("");
         var range = configDescription.AcceptableValues;
         if (range != null && range.ValueType != typeof(T))
@@ -258,16 +256,6 @@ public class ConfigFile
         string range = entry.Description.AcceptableValues?.Comment();
         if (range != null) text.AppendLine(range);
         text.Append(entry.Definition.Key).Append(" = ").AppendLine(ToText(entry.BoxedValue)).AppendLine();
-    }
-
-    // Keeps the file readable back: no line breaks, brackets or '=' where they would be misread,
-    // and no outer spaces, which reading trims away.
-    static void CheckName(string name, string what, bool allowEmpty)
-    {
-        if (name == null) throw new ArgumentNullException(what);
-        if ((!allowEmpty && name.Length == 0) || name != name.Trim() || name.StartsWith("#", StringComparison.Ordinal) ||
-            name.IndexOfAny(new[] { '\n', '\r', '[', ']', '=' }) >= 0)
-            throw new ArgumentException("Can't use \"" + name + "\" as a config " + what, what);
     }
 
     static bool CanStore(Type type) =>

@@ -88,15 +88,13 @@ namespace UnityEngine
             while (fixedAccumulator >= Time.fixedDeltaTime)
             {
                 fixedAccumulator -= Time.fixedDeltaTime;
-                Time.fixedTime += Time.fixedDeltaTime;
                 Each("FixedUpdate");
-                StepCoroutines(fixedPhase: true);
             }
 
             foreach (var b in Running())
                 if (b != null && b.isActiveAndEnabled && started.Add(b)) Call(b, "Start");
             Each("Update");
-            StepCoroutines(fixedPhase: false);
+            StepCoroutines();
             Each("LateUpdate");
             Each("OnGUI");
 
@@ -116,27 +114,21 @@ namespace UnityEngine
             return co;
         }
 
-        internal static void StopCoroutines(MonoBehaviour owner)
-        {
-            foreach (var co in coroutines.Where(c => c.owner == (object)owner)) co.stopped = true;
-        }
-
         // What each coroutine waits for, by kind.
-        static readonly Dictionary<Coroutine, Func<bool, bool>> waits = new();
+        static readonly Dictionary<Coroutine, Func<bool>> waits = new();
 
-        static void StepCoroutines(bool fixedPhase)
+        static void StepCoroutines()
         {
             foreach (var co in coroutines.ToList())
             {
-                if (co.stopped || co.done || co.owner == null || !co.owner.gameObject.activeInHierarchy)
+                if (co.done || co.owner == null || !co.owner.gameObject.activeInHierarchy)
                 {
                     coroutines.Remove(co);
                     waits.Remove(co);
                     co.done = true;
                     continue;
                 }
-                if (waits.TryGetValue(co, out var ready) && !ready(fixedPhase)) continue;
-                if (!waits.ContainsKey(co) && fixedPhase) continue;
+                if (waits.TryGetValue(co, out var ready) && !ready()) continue;
                 Advance(co);
             }
         }
@@ -155,13 +147,10 @@ namespace UnityEngine
                 switch (top.Current)
                 {
                     case IEnumerator nested: co.stack.Push(nested); continue;
-                    case WaitForSeconds w: { float at = Time.time + w.seconds; waits[co] = f => !f && Time.time >= at; return; }
-                    case WaitForSecondsRealtime w: { float at = Time.unscaledTime + w.seconds; waits[co] = f => !f && Time.unscaledTime >= at; return; }
-                    case WaitForFixedUpdate: waits[co] = f => f; return;
-                    case WaitUntil w: waits[co] = f => !f && w.predicate(); return;
-                    case WaitWhile w: waits[co] = f => !f && !w.predicate(); return;
-                    case Coroutine other: waits[co] = f => !f && other.done; return;
-                    default: { int frame = Time.frameCount; waits[co] = f => !f && Time.frameCount > frame; return; }
+                    case WaitForSeconds w: { float at = Time.time + w.seconds; waits[co] = () => Time.time >= at; return; }
+                    case WaitForSecondsRealtime w: { float at = Time.unscaledTime + w.seconds; waits[co] = () => Time.unscaledTime >= at; return; }
+                    case Coroutine other: waits[co] = () => other.done; return;
+                    default: { int frame = Time.frameCount; waits[co] = () => Time.frameCount > frame; return; }
                 }
             }
             co.done = true;

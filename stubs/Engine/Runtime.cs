@@ -17,12 +17,9 @@ namespace UnityEngine
         public static float unscaledTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
         public static float realtimeSinceStartup => unscaledTime;
-        public static float timeSinceLevelLoad => time - levelLoadTime;
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedTime { get; internal set; }
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; private set; }
-        internal static float levelLoadTime;
 
         internal static void Advance(float dt)
         {
@@ -50,21 +47,15 @@ namespace UnityEngine
 
     public static class Input
     {
-        static readonly HashSet<KeyCode> held = new(), down = new(), up = new();
+        static readonly HashSet<KeyCode> held = new(), down = new();
 
-        public static bool GetKey(KeyCode key) => held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => up.Contains(key);
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool anyKey => held.Count > 0;
         public static bool anyKeyDown => down.Count > 0;
-        public static Vector3 mousePosition { get; set; }
 
         // A press shows as "down" for the next frame that runs, and as held until it is released.
         internal static void Press(KeyCode key) { if (held.Add(key)) down.Add(key); }
-        internal static void Release(KeyCode key) { if (held.Remove(key)) up.Add(key); }
-        internal static void EndFrame() { down.Clear(); up.Clear(); }
+        internal static void Release(KeyCode key) => held.Remove(key);
+        internal static void EndFrame() => down.Clear();
     }
 
     public static class Resources
@@ -107,14 +98,12 @@ namespace UnityEngine
         public static event LogCallback logMessageReceivedThreaded;
         public static event Action quitting;
 
-        public static bool isPlaying => true;
         public static string version => "1.0";
         public static string unityVersion => "2022.3";
         public static string productName => "Game";
         public static string companyName => "Company";
         // The engine's own log file, in the folder the game runs in.
         public static string consoleLogPath => System.IO.Path.GetFullPath("Player.log");
-        public static int targetFrameRate { get; set; } = -1;
 
         internal static void RaiseLog(string condition, string stackTrace, LogType type)
         {
@@ -165,7 +154,6 @@ namespace UnityEngine.SceneManagement
         internal static void SetActive(string name)
         {
             active = new Scene(name);
-            Time.levelLoadTime = Time.time;
             sceneLoaded?.Invoke(active, LoadSceneMode.Single);
         }
     }

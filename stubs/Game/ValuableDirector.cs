@@ -24,7 +24,7 @@ public class ValuableDirector : MonoBehaviourPun
     // <_volumeIndex>5__7); a valuable is spawned as a child of its spot.
     IEnumerator SetupHost()
     {
-        ValuableVolume[] spots = FindObjectsOfType<ValuableVolume>();
+        ValuableVolume[] spots = FindObjectsByType<ValuableVolume>(FindObjectsSortMode.None);
         int sizes = valuablesBySize.Length;
         int amount = totalMaxAmount;
         List<ValuableVolume>[] _volumes = new List<ValuableVolume>[sizes];

@@ -31,7 +31,6 @@ namespace ExitGames.Client.Photon
     {
         public bool Reliability;
         public static readonly SendOptions SendReliable = new() { Reliability = true };
-        public static readonly SendOptions SendUnreliable = new() { Reliability = false };
     }
 }
 
@@ -39,14 +38,12 @@ namespace Photon.Realtime
 {
     public enum ReceiverGroup : byte { Others = 0, All = 1, MasterClient = 2 }
     public enum DisconnectCause { None }
-    public enum EventCaching : byte { DoNotCache = 0, AddToRoomCache = 4, AddToRoomCacheGlobal = 5, RemoveFromRoomCache = 6 }
 
     public class RaiseEventOptions
     {
         public static readonly RaiseEventOptions Default = new();
         public ReceiverGroup Receivers;
         public int[] TargetActors;
-        public EventCaching CachingOption;
     }
 
     public class Player
@@ -54,7 +51,6 @@ namespace Photon.Realtime
         internal Player(int actorNumber, string nickName) { ActorNumber = actorNumber; NickName = nickName; }
         public int ActorNumber { get; }
         public string NickName { get; set; }
-        public string UserId => "user" + ActorNumber;
         public bool IsLocal => PhotonNetworkState.local == this;
         public bool IsMasterClient => PhotonNetworkState.room != null && PhotonNetworkState.room.MasterClientId == ActorNumber;
         public override string ToString() => "#" + ActorNumber + " '" + NickName + "'";
@@ -104,15 +100,12 @@ namespace Photon.Pun
 
         public static LoadBalancingClient NetworkingClient { get; } = new();
         public static bool InRoom => PhotonNetworkState.room != null;
-        public static bool IsConnected => InRoom;
-        public static bool OfflineMode { get; set; }
         public static Room CurrentRoom => PhotonNetworkState.room;
         public static Player LocalPlayer => PhotonNetworkState.local;
         public static Player MasterClient => InRoom && CurrentRoom.Players.TryGetValue(CurrentRoom.MasterClientId, out var p) ? p : InRoom ? null : LocalPlayer;
         // Offline, this client is its own master.
         public static bool IsMasterClient => !InRoom || CurrentRoom.MasterClientId == LocalPlayer.ActorNumber;
         public static Player[] PlayerList => InRoom ? CurrentRoom.Players.Values.OrderBy(p => p.ActorNumber).ToArray() : new[] { LocalPlayer };
-        public static Player[] PlayerListOthers => PlayerList.Where(p => p != LocalPlayer).ToArray();
         public static int ServerTimestamp => (int)(Time.unscaledTime * 1000f);
         public static string CloudRegion => InRoom ? "eu" : null;
         public static IEnumerable<PhotonView> PhotonViewCollection => views.Values;
@@ -223,7 +216,6 @@ namespace Photon.Pun
         }
         // Room objects (no owner) belong to the master client.
         public bool IsMine => Owner == null ? PhotonNetwork.IsMasterClient : Owner == PhotonNetwork.LocalPlayer;
-        public bool IsRoomView => Owner == null;
 
         public static PhotonView Find(int viewID) => PhotonNetwork.views.TryGetValue(viewID, out var v) && v != null ? v : null;
 

@@ -18,7 +18,7 @@ public class SacrificeBombTests : IDisposable
     readonly PlayerAvatar avatar;
     readonly Enemy enemy;
     readonly EnemyHealth enemyHealth;
-    readonly SacrificeController controller = UnityEngine.Object.FindObjectOfType<SacrificeController>();
+    readonly SacrificeController controller = UnityEngine.Object.FindObjectsByType<SacrificeController>(FindObjectsSortMode.None).First();
 
     public SacrificeBombTests()
     {
