@@ -17,7 +17,6 @@ namespace UnityEngine
     internal static class EngineLoop
     {
         internal static readonly List<GameObject> objects = new();
-        internal static readonly List<Object> assets = new();
         static readonly HashSet<Behaviour> awoken = new(), started = new();
         static readonly List<Coroutine> coroutines = new();
         static readonly List<(Object obj, float at)> pendingDestroys = new();
@@ -180,15 +179,13 @@ namespace UnityEngine
             }
             if (obj is Component comp) comp.gameObject.components.Remove(comp);
             obj.destroyed = true;
-            assets.Remove(obj);
         }
 
         internal static IEnumerable<T> LiveObjects<T>(bool includeInactive) where T : Object
         {
             var live = objects.Where(g => !g.destroyed && (includeInactive || g.activeInHierarchy)).ToList();
             if (typeof(T) == typeof(GameObject)) return live.Cast<T>();
-            var found = live.SelectMany(g => g.components.OfType<T>()).Where(c => c != null);
-            return found.Concat(assets.OfType<T>().Where(a => a != null)).ToList();
+            return live.SelectMany(g => g.components.OfType<T>()).Where(c => c != null).ToList();
         }
 
         static readonly MethodInfo memberwiseClone = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic);
@@ -329,8 +326,6 @@ namespace StandIn
 
         /// <summary>Puts an asset where Resources.Load finds it.</summary>
         public static void RegisterResource(string path, UnityEngine.Object asset) => Resources.Register(path, asset);
-        /// <summary>Makes an asset (a font, say) known to Resources.FindObjectsOfTypeAll.</summary>
-        public static void AddAsset(UnityEngine.Object asset) => EngineLoop.assets.Add(asset);
         /// <summary>The labels drawn with GUI.Label in the last frame: place, text and colour.</summary>
         public static IReadOnlyList<(Rect rect, string text, Color color)> Labels => GUI.labels;
     }

@@ -174,7 +174,6 @@ namespace UnityEngine
         }
         // Rounds halves to even, as the engine does.
         public static int RoundToInt(float f) => (int)MathF.Round(f);
-        public static int FloorToInt(float f) => (int)MathF.Floor(f);
         public static int CeilToInt(float f) => (int)MathF.Ceiling(f);
     }
 

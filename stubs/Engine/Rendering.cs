@@ -30,7 +30,6 @@ namespace UnityEngine
         readonly Dictionary<string, Color> colors = new();
 
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
         public void SetColor(string name, Color value) => colors[name] = value;
         public Color GetColor(string name) => colors.TryGetValue(name, out var c) ? c : Color.black;
     }

@@ -265,7 +265,6 @@ namespace StandIn
         }
 
         public static Player AddPlayer(int actor, string name) => PhotonNetworkState.room.Players[actor] = new Player(actor, name);
-        public static void RemovePlayer(int actor) => PhotonNetworkState.room.Players.Remove(actor);
         public static void SetMaster(int actor) => PhotonNetworkState.room.MasterClientId = actor;
         // Hands a view to a player of the room (a remote player's avatar, say).
         public static void SetOwner(PhotonView view, int actor) => view.Owner = PhotonNetworkState.room.Players[actor];

@@ -166,6 +166,30 @@ public class CoreTests
     }
 
     [Fact]
+    public void ControlsFollowTheEntryTypeUnderSectionHeadings()
+    {
+        var (sidebar, page) = OpenModulePage("Sacrifice Bomb");
+        var headings = page.scrollElements.Where(e => e.element.GetComponent<REPOLabel>() != null)
+            .Select(e => (e.element.GetComponent<REPOLabel>().labelTMP.text, e.topPadding));
+        Assert.Equal(new[] { ("GENERAL", 0f), ("LAST WORDS", 8f), ("EXPLOSION", 8f) }, headings);
+
+        // Decimals follow the span: 0 to 1 shows two, 30 to 270 none.
+        Assert.Equal(2, Control<REPOSlider>(page, "Cling Gap").precision);
+        Assert.Equal(0, Control<REPOSlider>(page, "Behind Angle").precision);
+        var damage = Control<REPOSlider>(page, "Enemy Damage");
+        Assert.Equal((10f, 5000f, 0), (damage.min, damage.max, damage.precision));
+
+        // The text is taken when it is submitted.
+        var prompt = Control<REPOInputField>(page, "Prompt Text");
+        prompt.Type("HOLD E");
+        Assert.Equal("[E] SACRIFICE YOURSELF", SacrificeBomb.Plugin.PromptText.Value);
+        prompt.Submit();
+        Assert.Equal("HOLD E", SacrificeBomb.Plugin.PromptText.Value);
+        SacrificeBomb.Plugin.PromptText.Value = "[E] SACRIFICE YOURSELF";
+        sidebar.ClosePage(true);
+    }
+
+    [Fact]
     public void ResetToDefaultOnlyWhenConfirmed()
     {
         var (sidebar, page) = OpenModulePage("Faster Stamina Regen");
