@@ -3,7 +3,6 @@
  * settings menu and the start; and Faster Stamina Regen, the module that came with it.
  */
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using HarmonyLib;
@@ -59,19 +58,6 @@ public class CoreTests
         Assert.Equal(PluginFixture.OldStaminaText, File.ReadAllText(PluginFixture.OldStaminaConfig));
     }
 
-    static (int exit, string output) RunStart(string gameFolder)
-    {
-        var testsBin = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd('/'));
-        var root = testsBin.Parent.Parent.Parent.Parent.Parent.FullName;
-        string host = Path.Combine(root, "examples", "Host", "bin", testsBin.Parent.Name, testsBin.Name, "Host.dll");
-        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false };
-        foreach (var a in new[] { host, gameFolder, "--seconds", "3" }) start.ArgumentList.Add(a);
-        using var process = Process.Start(start);
-        string output = process.StandardOutput.ReadToEnd();
-        process.WaitForExit();
-        return (process.ExitCode, output);
-    }
-
     [Fact]
     public void TheStartLoadsAndImportsOnlyOnItsFirstRun()
     {
@@ -79,14 +65,14 @@ public class CoreTests
         Directory.CreateDirectory(Path.Combine(game, "BepInEx", "config"));
         File.WriteAllText(Path.Combine(game, "BepInEx", "config", "FasterStaminaRegen.cfg"), "[General]\nRegen Speed Multiplier = 4\n");
 
-        var (exit, output) = RunStart(game);
+        var (exit, output) = PluginFixture.RunStart(game);
         Assert.Equal(0, exit);
         int n = LandafenPlugin.Modules.Count;
         Assert.Contains("Landafen 1.3.0 loaded " + n + "/" + n + " mods.", output);
         Assert.Contains("imported your settings from FasterStaminaRegen.cfg", output);
         Assert.Contains("Regen Speed Multiplier = 4", File.ReadAllText(Path.Combine(game, "BepInEx", "config", "Landafen.cfg")));
 
-        (exit, output) = RunStart(game);
+        (exit, output) = PluginFixture.RunStart(game);
         Assert.Equal(0, exit);
         Assert.DoesNotContain("imported", output);
     }

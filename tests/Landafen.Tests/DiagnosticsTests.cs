@@ -3,7 +3,6 @@
  * start, and stuck-loading reports from a player to the host.
  */
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -75,20 +74,6 @@ public class DiagnosticsTests
         finally { Network.GoOffline(); }
     }
 
-    static (int exit, string output) RunStart(string gameFolder)
-    {
-        var testsBin = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd('/'));
-        var root = testsBin.Parent.Parent.Parent.Parent.Parent.FullName;
-        string host = Path.Combine(root, "examples", "Host", "bin", testsBin.Parent.Name, testsBin.Name, "Host.dll");
-        // The engine's log is in the folder the game runs in.
-        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false, WorkingDirectory = gameFolder };
-        foreach (var a in new[] { host, gameFolder, "--seconds", "3" }) start.ArgumentList.Add(a);
-        using var process = Process.Start(start);
-        string output = process.StandardOutput.ReadToEnd();
-        process.WaitForExit();
-        return (process.ExitCode, output);
-    }
-
     [Fact]
     public void AFlagLeftByAGoneGameGivesACrashReportAtTheNextStart()
     {
@@ -111,14 +96,14 @@ public class DiagnosticsTests
         // Enabled off: nothing is checked, reported or written.
         string settings = "[Diagnostics - General]\nEnabled = {0}\n\n[Diagnostics - Reports]\nKeep Reports = 2\n";
         File.WriteAllText(config, string.Format(settings, "false"));
-        var (exit, output) = RunStart(game);
+        var (exit, output) = PluginFixture.RunStart(game);
         Assert.Equal(0, exit);
         Assert.DoesNotContain("Crash report", output);
         Assert.Equal(new[] { flag }, Directory.GetFiles(diagnostics));
         Assert.Equal(3, Directory.GetFiles(reports).Length);
 
         File.WriteAllText(config, string.Format(settings, "true"));
-        (exit, output) = RunStart(game);
+        (exit, output) = PluginFixture.RunStart(game);
         Assert.Equal(0, exit);
         Assert.Contains("The last game crashed. Crash report: BepInEx\\Landafen\\reports\\crash_", output);
         // The old flag is gone, and this game's own flag was deleted at its normal quit.

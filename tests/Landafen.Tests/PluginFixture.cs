@@ -6,6 +6,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using BepInEx;
@@ -60,4 +61,19 @@ public sealed class PluginFixture
     }
 
     public static string ConfigText() => File.ReadAllText(ConfigPath);
+
+    // Runs the start as a separate process on a game folder, for three seconds; the engine's log
+    // is in the folder the game runs in.
+    public static (int exit, string output) RunStart(string gameFolder)
+    {
+        var testsBin = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd('/'));
+        var root = testsBin.Parent.Parent.Parent.Parent.Parent.FullName;
+        string host = Path.Combine(root, "examples", "Host", "bin", testsBin.Parent.Name, testsBin.Name, "Host.dll");
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false, WorkingDirectory = gameFolder };
+        foreach (var a in new[] { host, gameFolder, "--seconds", "3" }) start.ArgumentList.Add(a);
+        using var process = Process.Start(start);
+        string output = process.StandardOutput.ReadToEnd();
+        process.WaitForExit();
+        return (process.ExitCode, output);
+    }
 }
