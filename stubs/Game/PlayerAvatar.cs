@@ -1,8 +1,8 @@
 /*
  * Stand-in for the game's player avatar: the local one as instance, its network view, health,
  * revive effects, grabber and tumble, the private state (local, spawned, disabled body, dead, level
- * intro and outro done, death head, name, Steam id), Revive, which brings the body back with 1
- * health, Spawn, which places it, PlayerDeath, which disables it, and the chat lines it sends
+ * intro and outro done, death head, name, Steam id), Revive, which brings the body back alive with
+ * 1 health, Spawn, which places it, PlayerDeath, which disables it, and the chat lines it sends
  * (kept in order).
  */
 using System.Collections.Generic;
@@ -36,6 +36,7 @@ public class PlayerAvatar : MonoBehaviour
     public void Revive(bool _revivedByTruck)
     {
         isDisabled = false;
+        deadSet = false;
         if (playerDeathHead != null) playerDeathHead.triggered = false;
         if (playerHealth != null) playerHealth.health = 1;
     }

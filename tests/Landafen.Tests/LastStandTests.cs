@@ -67,7 +67,7 @@ public class LastStandTests : IDisposable
 
     static void Set(object o, string field, object value) => AccessTools.Field(o.GetType(), field).SetValue(o, value);
     static bool Tumbling(PlayerAvatar a) => (bool)AccessTools.Field(typeof(PlayerTumble), "isTumbling").GetValue(a.GetComponent<PlayerTumble>());
-    static void Dead(PlayerAvatar a, bool dead = true) => Set(a, "deadSet", dead);
+    static void Dead(PlayerAvatar a) => Set(a, "deadSet", true);
     bool Buffed => controller.JumpForce > 17f;
 
     static TextMeshProUGUI Banner()
@@ -93,7 +93,7 @@ public class LastStandTests : IDisposable
         Frame();
         Assert.Equal(38.5f, controller.EnergyCurrent, 3);
 
-        Dead(mate, false);
+        mate.Revive(false);
         Frame();
         Assert.Equal(17f, controller.JumpForce);
         Assert.Equal(0, (int)AccessTools.Field(typeof(PlayerController), "JumpExtra").GetValue(controller));
@@ -250,7 +250,7 @@ public class LastStandTests : IDisposable
         Assert.Equal(0.3f, text.transform.localScale.x, 3);
         Assert.Equal(505f, text.rectTransform.anchoredPosition.y, 3);
 
-        Dead(mate, false);
+        mate.Revive(false);
         RunSeconds(0.25f);
         Assert.InRange(text.color.a, 0.01f, 0.4f);
         RunSeconds(0.2f);
