@@ -1,6 +1,6 @@
 /*
  * Stand-in for a player's health: health up to the private maxHealth, healing, hurting (none while
- * invincible), and a timer of invincibility that counts down.
+ * invincible; at 0 health its avatar dies), and a timer of invincibility that counts down.
  */
 using UnityEngine;
 
@@ -18,6 +18,8 @@ public class PlayerHealth : MonoBehaviour
     {
         if (invincibleTimer > 0f) return;
         health = Mathf.Max(0, health - _damage);
+        var avatar = GetComponent<PlayerAvatar>();
+        if (health == 0 && avatar != null) avatar.PlayerDeath(-1);
     }
 
     void Update()

@@ -130,6 +130,7 @@ public class SacrificeBombTests : IDisposable
         Assert.Equal(blasts + 1, Blast.spawned.Count);
         Assert.Equal(600, enemyHealth.health);
         Assert.Equal(0, avatar.playerHealth.health);
+        Assert.True((bool)AccessTools.Field(typeof(PlayerAvatar), "deadSet").GetValue(avatar));
     }
 
     [Fact]
