@@ -1,8 +1,9 @@
 /*
  * The game's content for the start and the tests (StandIn.Game, nothing in src/ calls it): the
  * prefabs the game keeps in its Resources, put there as soon as the game is loaded, and the items
- * its shop sells; among the prefabs the explosive items, each with an explosion and its preset, and
- * the explosion effect. Prefabs sit in a hidden holder that is kept across scene loads, so they never run.
+ * its shop sells; among the prefabs the medium cart with its body and collider, the explosive items,
+ * each with an explosion and its preset, and the explosion effect. Prefabs sit in a hidden holder
+ * that is kept across scene loads, so they never run.
  */
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -26,7 +27,8 @@ namespace StandIn
 
             var cart = new GameObject("Item Cart Medium");
             cart.transform.SetParent(prefabs.transform, false);
-            cart.AddComponent<PhysGrabObject>();
+            cart.AddComponent<BoxCollider>();
+            cart.AddComponent<PhysGrabObject>().rb = cart.AddComponent<Rigidbody>();
             cart.AddComponent<PhysGrabCart>();
             var value = ScriptableObject.CreateInstance<Value>();
             value.valueMin = 10f;

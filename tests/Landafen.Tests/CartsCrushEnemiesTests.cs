@@ -143,7 +143,8 @@ public class CartsCrushEnemiesTests
     [Fact]
     public void RammingLaunchesKnocksDownAndHurtsTheEnemy()
     {
-        var cart = Rammer<PhysGrabCart>();
+        var cart = Object.Instantiate(Resources.Load<GameObject>(StandIn.Game.MediumCartPath), Spot, Quaternion.identity).GetComponent<PhysGrabObject>().rb;
+        StandIn.Engine.RunFrames(3);
         var enemy = new Target();
         Ram(cart, 5f);
 
