@@ -5,7 +5,8 @@
  * points RunManager's private debugLevel at an arena for a single ChangeLevel, and sets Active and
  * ModeOverride. While Active, the save patches refuse to save, LeaveArenaPatch turns the next
  * level change out of the arena into a return to the lobby menu, and Tick ends the test on lost
- * host role or a non-arena level. Finish puts the items back and clears the state.
+ * host role or a non-arena level. Finish puts the items back, reopens the room as it was and clears
+ * the state.
  */
 using System;
 using System.Collections;
@@ -48,6 +49,10 @@ internal static class ArenaTest
     /// arena don't change it; null when there was no ItemManager.
     /// </summary>
     private static List<Item> savedItems;
+    /// <summary>
+    /// Whether the room was open and listed at Start, so Finish can put both back.
+    /// </summary>
+    private static bool roomWasOpen, roomWasVisible;
     private static readonly Color Accent = new(1f, 0.55f, 0.1f);
     private static readonly AccessTools.FieldRef<RunManager, Level> debugLevel = AccessTools.FieldRefAccess<RunManager, Level>("debugLevel");
 
@@ -154,7 +159,8 @@ internal static class ArenaTest
         Active = true;
         ModeOverride = mode;
         savedItems = ItemManager.instance != null ? new List<Item>(ItemManager.instance.purchasedItems) : null;
-        // Closes and hides the room so no one joins during the test.
+        // Closes and hides the room so no one joins during the test; Finish opens it again.
+        (roomWasOpen, roomWasVisible) = (PhotonNetwork.CurrentRoom.IsOpen, PhotonNetwork.CurrentRoom.IsVisible);
         PhotonNetwork.SetRoomOpen(false);
         PhotonNetwork.CurrentRoom.IsVisible = false;
         SteamLobbyManager.instance?.LockLobby();
@@ -192,6 +198,9 @@ internal static class ArenaTest
             ItemManager.instance.purchasedItems.AddRange(savedItems);
         }
         savedItems = null;
+        PhotonNetwork.SetRoomOpen(roomWasOpen);
+        if (PhotonNetwork.CurrentRoom != null) PhotonNetwork.CurrentRoom.IsVisible = roomWasVisible;
+        if (roomWasOpen) SteamLobbyManager.instance?.UnlockLobby(false);
         Active = false;
         ModeOverride = null;
         Plugin.Log.LogInfo("Arena test over: back in the lobby.");
