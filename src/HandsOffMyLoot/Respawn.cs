@@ -49,6 +49,7 @@ internal static class Respawn
         public float Duration;
         public bool Finishing;
         public float FinishTime;         // unscaled
+        public float FadeFrom;           // the light's intensity when the finish began
     }
 
     private const float RiseHeight = 1.2f;
@@ -505,6 +506,7 @@ internal static class Respawn
         // Emission stops, but particles already alive are left to die out while the light fades.
         if (glow.Swirl != null) glow.Swirl.Stop(true, ParticleSystemStopBehavior.StopEmitting);
         if (revived && glow.Light != null) glow.Light.intensity = 8f;  // little burst, then fade
+        glow.FadeFrom = glow.Light != null ? glow.Light.intensity : 0f;
     }
 
     private static void GlowTick()
@@ -521,7 +523,7 @@ internal static class Respawn
                 // f counts 0.6 s units since the finish. The light reaches zero at f = 1 (0.6 s),
                 // and the object is destroyed at f = 2.5 (1.5 s).
                 float f = (Time.unscaledTime - glow.FinishTime) / 0.6f;
-                if (glow.Light != null) glow.Light.intensity = Mathf.Lerp(8f, 0f, f);
+                if (glow.Light != null) glow.Light.intensity = Mathf.Lerp(glow.FadeFrom, 0f, f);
                 if (f >= 2.5f)
                 {
                     UnityEngine.Object.Destroy(glow.Root);
