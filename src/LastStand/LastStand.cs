@@ -155,6 +155,10 @@ public class LastStandBuffs : MonoBehaviour
     /// The avatar whose base values are saved below; null means nothing is currently modified.
     /// </summary>
     private PlayerAvatar applied;
+    /// <summary>
+    /// The controller whose jump values hold the boost; Restore writes them back while it remains.
+    /// </summary>
+    private PlayerController appliedController;
     private float baseJumpForce;
     private float baseGrabRange;
     private float baseThrow;
@@ -183,6 +187,7 @@ public class LastStandBuffs : MonoBehaviour
         if (applied == null)
         {
             applied = player;
+            appliedController = controller;
             // Bases are captured only while applied is null, so later frames never multiply
             // already boosted values again. Example: a JumpForce of 10 with the default 1.5
             // becomes 15 and is restored to 10.
@@ -247,13 +252,14 @@ public class LastStandBuffs : MonoBehaviour
 
     private void Restore()
     {
-        if (applied == null)
+        // Compared as a reference, so the boost is still taken back after the buffed avatar is destroyed.
+        if ((object)applied == null)
             return;
 
         PlayerController controller = PlayerController.instance;
-        // Bases are written back only while the same avatar is still the controller's; otherwise
-        // they are discarded when applied is cleared.
-        if (controller != null && controller.playerAvatarScript == applied)
+        // Bases are written back only while the boosted controller is still the current one, even
+        // when it now drives another avatar; otherwise they are discarded when applied is cleared.
+        if (controller != null && controller == appliedController)
         {
             controller.JumpForce = baseJumpForce;
             Fields.JumpExtra(controller) = baseJumpExtra;
