@@ -85,8 +85,9 @@ public class MultiplierCartBehaviour : MonoBehaviour
         {
             // A key already in Boosted means this or another cart holds the bonus. When a valuable
             // moves from cart A to cart B, B skips it until A sees it gone, unboosts it and
-            // removes the key; B boosts it on a later frame.
-            if (Boosted.ContainsKey(valuable) || multiplier <= 1f)
+            // removes the key; B boosts it on a later frame. One in BoostedForever has its bonus
+            // for good, even after keep-bonus is switched off.
+            if (Boosted.ContainsKey(valuable) || BoostedForever.Contains(valuable) || multiplier <= 1f)
                 continue;
 
             if (forever)
