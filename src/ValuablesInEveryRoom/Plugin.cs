@@ -226,16 +226,16 @@ internal static class RoomFiller
 
     private static bool IsEligible(Module room)
     {
-        // Null and start rooms are never filled. Hallways depend on the config, and any type not
-        // listed is skipped.
+        // Null and start rooms are never filled. Hallways and passages depend on the config, and
+        // any type not listed is skipped.
         if (room == null || IsStartRoom(room)) { return false; }
         switch (room.type)
         {
             case Module.Type.Normal:
             case Module.Type.Medium:
             case Module.Type.Big:
-            case Module.Type.Passage:
                 return true;
+            case Module.Type.Passage:
             case Module.Type.Hallway:
                 return Plugin.IncludeHallways!.Value;
             default:

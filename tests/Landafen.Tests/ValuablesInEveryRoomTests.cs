@@ -78,12 +78,12 @@ public class ValuablesInEveryRoomTests
         int from = PluginFixture.Log.Lines.Count;
         var (rooms, sent) = PlayLevel(2, 2);
 
-        // Full was at its target; Passage ran out of spots; hallway, start room and the room
-        // whose list has no prefabs get nothing.
-        Assert.Equal(new Dictionary<string, int> { ["Full"] = 2, ["Half"] = 2, ["Empty"] = 2, ["Passage"] = 1, ["Hall"] = 0, ["Start"] = 0, ["Bare"] = 0 }, rooms);
-        Assert.Equal(7, sent);
+        // Full was at its target; passage, hallway, start room and the room whose list has no
+        // prefabs get nothing.
+        Assert.Equal(new Dictionary<string, int> { ["Full"] = 2, ["Half"] = 2, ["Empty"] = 2, ["Passage"] = 0, ["Hall"] = 0, ["Start"] = 0, ["Bare"] = 0 }, rooms);
+        Assert.Equal(6, sent);
         var log = LogSince(from);
-        Assert.Contains(log, l => l.EndsWith("Added 4 valuables across 3 rooms."));
+        Assert.Contains(log, l => l.EndsWith("Added 3 valuables across 2 rooms."));
         Assert.Contains(log, l => l.EndsWith("Half: had 1, added 1."));
         Assert.DoesNotContain(log, l => l.Contains("Full: had"));
     }
