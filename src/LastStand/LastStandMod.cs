@@ -91,6 +91,7 @@ namespace Landafen.LastStand
     public class LastStandBuffs : MonoBehaviour
     {
         private PlayerAvatar applied;
+        private PlayerController appliedController;
         private float baseJumpForce;
         private float baseGrabRange;
         private float baseThrow;
@@ -122,6 +123,7 @@ namespace Landafen.LastStand
             if (applied == null)
             {
                 applied = player;
+                appliedController = controller;
                 baseJumpForce = controller.JumpForce;
                 baseJumpExtra = Fields.JumpExtra(controller);
 
@@ -208,15 +210,17 @@ namespace Landafen.LastStand
 
         private void Restore()
         {
-            if (applied == null)
+            // Compared as a reference, so the boost is still taken back after the buffed avatar is
+            // destroyed.
+            if ((object)applied == null)
             {
                 return;
             }
 
-            // Values are written back only if the controller still belongs to the buffed avatar.
-            // Otherwise the buff is only forgotten.
+            // Values are written back only if the boosted controller is still the current one, even
+            // when it now drives another avatar. Otherwise the buff is only forgotten.
             PlayerController controller = PlayerController.instance;
-            if (controller != null && controller.playerAvatarScript == applied)
+            if (controller != null && controller == appliedController)
             {
                 controller.JumpForce = baseJumpForce;
                 Fields.JumpExtra(controller) = baseJumpExtra;
