@@ -252,7 +252,8 @@ public class LastStandBuffs : MonoBehaviour
 
     private void Restore()
     {
-        // Compared as a reference, so the boost is still taken back after the buffed avatar is destroyed.
+        // Compared as a reference, so the boost is still taken back after the buffed avatar is
+        // destroyed.
         if ((object)applied == null)
             return;
 
