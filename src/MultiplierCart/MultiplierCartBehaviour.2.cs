@@ -62,7 +62,7 @@ public class MultiplierCartBehaviour : MonoBehaviour
         // Boost the valuables inside the cart.
         foreach (var valuable in inside)
         {
-            if (Boosted.ContainsKey(valuable) || BoostedForever.Contains(valuable) || factor <= 1f)
+            if (Boosted.ContainsKey(valuable) || factor <= 1f)
             {
                 continue;
             }
@@ -75,7 +75,7 @@ public class MultiplierCartBehaviour : MonoBehaviour
                     Scale(valuable, factor);
                 }
             }
-            else
+            else if (!BoostedForever.Contains(valuable))
             {
                 Scale(valuable, factor);
                 Boosted[valuable] = factor;

@@ -85,9 +85,8 @@ public class MultiplierCartBehaviour : MonoBehaviour
         {
             // A key already in Boosted means this or another cart holds the bonus. When a valuable
             // moves from cart A to cart B, B skips it until A sees it gone, unboosts it and
-            // removes the key; B boosts it on a later frame. One in BoostedForever has its bonus
-            // for good, even after keep-bonus is switched off.
-            if (Boosted.ContainsKey(valuable) || BoostedForever.Contains(valuable) || multiplier <= 1f)
+            // removes the key; B boosts it on a later frame.
+            if (Boosted.ContainsKey(valuable) || multiplier <= 1f)
                 continue;
 
             if (forever)
@@ -96,8 +95,10 @@ public class MultiplierCartBehaviour : MonoBehaviour
                 if (BoostedForever.Add(valuable))
                     Scale(valuable, multiplier);
             }
-            else
+            else if (!BoostedForever.Contains(valuable))
             {
+                // Skipped for one boosted in keep-bonus mode: it has its bonus for good, even after
+                // the setting is switched off.
                 Scale(valuable, multiplier);
                 Boosted[valuable] = multiplier;
                 mine.Add(valuable);
