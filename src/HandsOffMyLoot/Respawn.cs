@@ -175,7 +175,7 @@ internal static class Respawn
             else
             {
                 Plugin.Log.LogInfo($"Respawn: you pressed {Plugin.RespawnKey.Value}; asking the host.");
-                Net.ToHost(186, viewId);
+                Net.ToHost(Net.RespawnRequest, viewId);
             }
         }
     }
@@ -237,7 +237,7 @@ internal static class Respawn
                 requestedAt = -1f;
                 ShowMessage(refusal);
             }
-            else Net.ToPlayer(senderActor, 189, viewId, refusal);
+            else Net.ToPlayer(senderActor, Net.RespawnDenied, viewId, refusal);
             return;
         }
 
@@ -268,7 +268,7 @@ internal static class Respawn
             StartTime = Time.time,
             Duration = seconds,
         };
-        Net.ToAll(187, viewId, seconds);
+        Net.ToAll(Net.RespawnStart, viewId, seconds);
         Plugin.Log.LogInfo($"{Name(avatar)} is respawning ({seconds:0.#}s).");
     }
 
@@ -293,7 +293,7 @@ internal static class Respawn
             if (avatar == null || head == null || !IsDead(avatar))
             {
                 finished.Add(sequence.ViewId);   // left the truck / already back: just cancel
-                Net.ToAll(188, sequence.ViewId, 0f, false);
+                Net.ToAll(Net.RespawnFinish, sequence.ViewId, 0f, false);
                 continue;
             }
 
@@ -359,7 +359,7 @@ internal static class Respawn
 
         // The 188 broadcast carries the protection seconds, which each client applies through
         // Protect.
-        Net.ToAll(188, sequence.ViewId, Plugin.RespawnProtectionSeconds.Value, true);
+        Net.ToAll(Net.RespawnFinish, sequence.ViewId, Plugin.RespawnProtectionSeconds.Value, true);
         Plugin.Log.LogInfo($"{Name(avatar)} respawned with {health} health.");
     }
 
@@ -370,18 +370,18 @@ internal static class Respawn
         byte code = photonEvent.Code;
         // Only this feature's four codes are handled, and every payload must start with the int
         // view id.
-        if (code < 186 || code > 189) return;
+        if (code < Net.RespawnRequest || code > Net.RespawnDenied) return;
 
         var data = Net.Read(photonEvent);
         if (data == null || data.Length < 1 || data[0] is not int viewId) return;
 
         switch (code)
         {
-            case 186:  // request: only the host acts on it
+            case Net.RespawnRequest:  // request: only the host acts on it
                 if (PhotonNetwork.IsMasterClient) HandleRequest(viewId, photonEvent.Sender);
                 break;
 
-            case 187:  // respawn start
+            case Net.RespawnStart:  // respawn start
                 // Events 187 to 189 are ignored unless Net.FromHost accepts them, and each needs
                 // its extra fields with exactly these types.
                 if (!Net.FromHost(photonEvent) || data.Length < 2 || data[1] is not float seconds) break;
@@ -397,7 +397,7 @@ internal static class Respawn
                 }
                 break;
 
-            case 188:  // respawn finish
+            case Net.RespawnFinish:  // respawn finish
                 if (!Net.FromHost(photonEvent) || data.Length < 3
                     || data[1] is not float protection || data[2] is not bool revived) break;
                 FinishGlow(viewId, revived);
@@ -417,7 +417,7 @@ internal static class Respawn
                 }
                 break;
 
-            case 189:  // request refused
+            case Net.RespawnDenied:  // request refused
                 // A refusal is only acted on by the player whose view it names.
                 if (!Net.FromHost(photonEvent) || !IsLocalView(viewId) || data.Length < 2
                     || data[1] is not string reason) break;
@@ -564,7 +564,7 @@ internal static class Respawn
             : "A player";
     }
 
-    // ── Prompt text (drawn by Ui) ─────────────────────────────────────────
+    // ── Prompt text (drawn by HandsOffMyLootHud) ─────────────────────────────────────────
 
     internal static string PromptText()
     {
