@@ -145,7 +145,7 @@ public class LastStandBanner : MonoBehaviour
             flickerUntil = Time.unscaledTime + 0.06f; // occasional dim blink
         }
         // When not blinking, the alpha pulses between 0.8 and 1.0.
-        var alpha = Time.unscaledTime < flickerUntil ? ShrinkTime : 0.9f + 0.1f * Mathf.Sin(Time.unscaledTime * 6f);
+        var alpha = Time.unscaledTime < flickerUntil ? 0.55f : 0.9f + 0.1f * Mathf.Sin(Time.unscaledTime * 6f);
         if (fadeOutAt >= 0f) // fading out
         {
             // Scales the alpha down linearly over the fade, so at 0.175 s in the alpha is half.
