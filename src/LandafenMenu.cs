@@ -269,12 +269,12 @@ internal static class LandafenMenu
     static void ConfirmReset(PatModule module)
     {
         // The reset runs only if the popup is confirmed.
-        MenuAPI.OpenPopup("Reset " + module.Name + "?", Accent, "Put all of this mod's settings back to their defaults?", new Action(() =>
+        MenuAPI.OpenPopup("Reset " + module.Name + "?", Accent, "Put all of this mod's settings back to their defaults?", () =>
         {
             foreach (var entry in module.Entries)
                 entry.BoxedValue = entry.DefaultValue;
             LandafenPlugin.MarkConfigChanged();
             OpenModule(module);
-        }), null);
+        }, null);
     }
 }

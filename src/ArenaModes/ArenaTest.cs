@@ -88,10 +88,10 @@ internal static class ArenaTest
             .FirstOrDefault(b => b != ours && b.labelTMP != null && b.labelTMP.text.Trim() == "Landafen");
         if (anchor != null)
         {
-            var scrollBox = anchor.rectTransform.localPosition;
+            var anchorPos = anchor.rectTransform.localPosition;
             // x is the anchor's x plus its label width plus 24; y and z are the anchor's.
             ours.rectTransform.localPosition = new Vector3(
-                scrollBox.x + anchor.GetLabelSize().x + 24f, scrollBox.y, scrollBox.z);
+                anchorPos.x + anchor.GetLabelSize().x + 24f, anchorPos.y, anchorPos.z);
         }
         // Visibility is decided once, when the menu is built; OpenPicker checks the host role
         // again on click.
@@ -142,19 +142,19 @@ internal static class ArenaTest
         }
 
         // Any arena works, with one that isn't a race preferred.
-        var expectLevel = (
+        var arenaLevel = (
             runManager.levelArena?.FirstOrDefault(l => l != null && l.name.IndexOf("race", StringComparison.OrdinalIgnoreCase) < 0)
             ??
             runManager.levelArena?.FirstOrDefault(l => l != null)
         );
         // Reached when neither lookup found a non-null arena, including when levelArena itself is
         // null.
-        if (expectLevel == null)
+        if (arenaLevel == null)
         {
             Plugin.Log.LogWarning("Arena test: the game has no arena level.");
             return;
         }
-        Plugin.Log.LogInfo($"Arena test: {mode} in {expectLevel.name} (arena levels: {string.Join(", ", runManager.levelArena.Where(l => l != null).Select(l => l.name))}).");
+        Plugin.Log.LogInfo($"Arena test: {mode} in {arenaLevel.name} (arena levels: {string.Join(", ", runManager.levelArena.Where(l => l != null).Select(l => l.name))}).");
 
         Active = true;
         ModeOverride = mode;
@@ -166,7 +166,7 @@ internal static class ArenaTest
         SteamLobbyManager.instance?.LockLobby();
         // ChangeLevel picks up the debug level; the finally block clears it straight after, thrown
         // or not, so later level changes choose normally.
-        debugLevel(runManager) = expectLevel;
+        debugLevel(runManager) = arenaLevel;
         try
         {
             runManager.ChangeLevel(false, false, RunManager.ChangeLevelType.Normal);

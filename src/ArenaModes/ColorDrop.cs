@@ -198,16 +198,16 @@ internal static class ColorDrop
         {
             // Seconds since the drop; a player below the floor is spared only in
             // the first moments after it.
-            float until = -1f;
+            float sinceDrop = -1f;
             if (haveRound)
             {
-                until = -Modes.SecondsUntil(dropAtMs);
+                sinceDrop = -Modes.SecondsUntil(dropAtMs);
             }
             foreach (var p in Modes.Alive())
             {
                 // Killed when below floorY minus OutBelow, except from the drop moment through 0.3
                 // s after it; before a drop, or with no round, the check always applies.
-                if (p.transform.position.y < floorY - OutBelow && (until < 0f || until > 0.3f))
+                if (p.transform.position.y < floorY - OutBelow && (sinceDrop < 0f || sinceDrop > 0.3f))
                 {
                     p.PlayerDeath(-1);
                 }
@@ -281,12 +281,12 @@ internal static class ColorDrop
             return;
         }
 
-        // until is negative during the countdown and positive after the drop; the caption rounds
+        // sinceDrop is negative during the countdown and positive after the drop; the caption rounds
         // the remaining time up, e.g. -2.3 shows 3.
-        float until = -Modes.SecondsUntil(dropAtMs);
-        if (until < 0f)
+        float sinceDrop = -Modes.SecondsUntil(dropAtMs);
+        if (sinceDrop < 0f)
         {
-            int s = Mathf.CeilToInt(-until);
+            int s = Mathf.CeilToInt(-sinceDrop);
             string c = ColorUtility.ToHtmlStringRGB(Colors[safeColor]);
             ModeHud.Status = $"<color=#{c}>GET TO {Names[safeColor]}!  {s}</color>";
         }
@@ -294,7 +294,7 @@ internal static class ColorDrop
         {
             // After the drop the safe colour's name stays on screen through the hold only; during
             // the rise the caption is cleared.
-            ModeHud.Status = until < DropTime + HoldTime
+            ModeHud.Status = sinceDrop < DropTime + HoldTime
                 ? "<color=#" + ColorUtility.ToHtmlStringRGB(Colors[safeColor]) + ">" + Names[safeColor] + "</color>"
                 : null;
         }
@@ -302,10 +302,10 @@ internal static class ColorDrop
         float drop;
         // Example: at 0.3 s platforms are 7 m down, from 0.6 to 2.6 s they sit 14 m down, and at
         // 3.35 s they are halfway back at 7 m.
-        if (until <= 0f) drop = 0f;
-        else if (until < DropTime) drop = -DropDepth * (until / DropTime);
-        else if (until < DropTime + HoldTime) drop = -DropDepth;
-        else if (until < DropTime + HoldTime + RiseTime) drop = -DropDepth * (1f - (until - DropTime - HoldTime) / RiseTime);
+        if (sinceDrop <= 0f) drop = 0f;
+        else if (sinceDrop < DropTime) drop = -DropDepth * (sinceDrop / DropTime);
+        else if (sinceDrop < DropTime + HoldTime) drop = -DropDepth;
+        else if (sinceDrop < DropTime + HoldTime + RiseTime) drop = -DropDepth * (1f - (sinceDrop - DropTime - HoldTime) / RiseTime);
         else drop = 0f;
 
         for (int i = 0; i < platforms.Count && i < colors.Length; i++)
@@ -322,7 +322,7 @@ internal static class ColorDrop
 
         // Once the rise is over, 4.1 s after the drop, the round ends here: lights go back and
         // Animate idles until the next OnRound.
-        if (until > DropTime + HoldTime + RiseTime)
+        if (sinceDrop > DropTime + HoldTime + RiseTime)
         {
             Paint(false);
             haveRound = false;

@@ -760,9 +760,9 @@ internal static class HotPotato
     {
         // Runs on every client for its own avatar only.
         var avatar = PlayerAvatar.instance;
-        var object_ = BombPhysics;
+        var bombObject = BombPhysics;
 
-        if (avatar == null || avatar.physGrabber == null || object_ == null) return;
+        if (avatar == null || avatar.physGrabber == null || bombObject == null) return;
 
         var grabber = avatar.physGrabber;
 
@@ -770,7 +770,7 @@ internal static class HotPotato
         {
             // The grab is renewed for 0.5 s every frame, so it lasts while this player holds the
             // fuse and lapses soon after they stop.
-            grabber.OverrideGrab(object_, 0.5f, false);
+            grabber.OverrideGrab(bombObject, 0.5f, false);
             grabber.OverrideAlwaysGrabbable(0.5f);
         }
         else
