@@ -145,7 +145,7 @@ internal static class CrashCheck
             sb.AppendLine(string.Format("pid={0}", Process.GetCurrentProcess().Id));
             sb.AppendLine("started=" + started.ToString("o", CultureInfo.InvariantCulture));
             sb.AppendLine("alive=" + DateTime.Now.ToString("o", CultureInfo.InvariantCulture));
-            sb.AppendLine("landafen=1.3.0");
+            sb.AppendLine("landafen=" + LandafenPlugin.Version);
             sb.AppendLine("sessionLog=" + SessionLog.FileName);
             sb.AppendLine(string.Format("errors={0}", ErrorLog.Total));
             // Newlines are replaced because ReadFlag reads one key per line.

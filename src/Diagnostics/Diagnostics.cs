@@ -140,7 +140,7 @@ namespace Landafen.Diagnostics
             sb.AppendLine(string.Format("Saved: {0:yyyy-MM-dd HH:mm:ss} (local time)", DateTime.Now));
             // The BepInEx version is read from the assembly that defines Paths.
             sb.AppendLine(string.Format("Landafen {0}, game {1}, Unity {2}, BepInEx {3}",
-                "1.3.0", Application.version, Application.unityVersion, typeof(Paths).Assembly.GetName().Version));
+                LandafenPlugin.Version, Application.version, Application.unityVersion, typeof(Paths).Assembly.GetName().Version));
             // SessionLog.FileName is null when session logging is off, and the header then says
             // how to turn it on instead of naming a file.
             string session = SessionLog.FileName;

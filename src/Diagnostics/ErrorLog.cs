@@ -83,7 +83,7 @@ internal static class ErrorLog
                     Stack = Reports.Cut(stack, 2500)
                 });
                 // Only the 25 newest entries are kept; the oldest is dropped first.
-                while (recent.Count > 25)
+                while (recent.Count > KeepRecent)
                 {
                     recent.Dequeue();
                 }
@@ -103,7 +103,7 @@ internal static class ErrorLog
 
             // The same error seen 5 times logs details on its 1st, 2nd and 3rd occurrence, then no
             // more until the counts restart.
-            if (times <= 3 && stack.Length > 0 && Plugin.Enabled.Value && Plugin.ErrorDetails.Value)
+            if (times <= DetailsPerError && stack.Length > 0 && Plugin.Enabled.Value && Plugin.ErrorDetails.Value)
             {
                 Plugin.Log.LogWarning("Error details" + ((times > 1) ? string.Format(" (seen {0} times)", times) : "") + ": " + Reports.Cut(condition, 300) + Environment.NewLine + Reports.Cut(stack, 3000));
             }

@@ -48,8 +48,7 @@ internal static class Plugin
 
         ErrorLog.Start();
         CrashCheck.Start();
-        // The cast picks the Action<EventData> delegate type for the method group.
-        PhotonNetwork.NetworkingClient.EventReceived += (Action<EventData>)OnEvent;
+        PhotonNetwork.NetworkingClient.EventReceived += OnEvent;
 
         var obj = new GameObject("Landafen Diagnostics");
         // Keeps the object, and with it the component, alive across scene loads.

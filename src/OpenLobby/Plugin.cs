@@ -153,12 +153,12 @@ internal sealed class OpenLobbyController : MonoBehaviour
     void Awake()
     {
         Instance = this;
-        // The cast picks the Action<EventData> delegate type for the static method group;
-        // OnDestroy builds an equal delegate, so the same handler is removed.
-        PhotonNetwork.NetworkingClient.EventReceived += (System.Action<ExitGames.Client.Photon.EventData>)OnEvent;
+        // OnDestroy builds an equal delegate from the static method group, so the same handler is
+        // removed.
+        PhotonNetwork.NetworkingClient.EventReceived += OnEvent;
     }
 
-    void OnDestroy() => PhotonNetwork.NetworkingClient.EventReceived -= (System.Action<ExitGames.Client.Photon.EventData>)OnEvent;
+    void OnDestroy() => PhotonNetwork.NetworkingClient.EventReceived -= OnEvent;
 
     static void OnEvent(ExitGames.Client.Photon.EventData photonEvent)
     {
