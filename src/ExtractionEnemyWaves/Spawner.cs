@@ -42,8 +42,8 @@ internal static class Spawner
 
         for (int i = 0; i < count; i++)
         {
-            LevelPoint spawnered = PickSpawnPoint();
-            if (spawnered == null)
+            LevelPoint spawnPoint = PickSpawnPoint();
+            if (spawnPoint == null)
             {
                 Plugin.Log.LogWarning("No spawn point far enough from players; wave cut short.");
                 yield break;
@@ -53,7 +53,7 @@ internal static class Spawner
             EnemySetup chosen = pool[Random.Range(0, pool.Count)];
             try
             {
-                Enemies.SpawnEnemy(chosen, spawnered.transform.position, Quaternion.identity, false);
+                Enemies.SpawnEnemy(chosen, spawnPoint.transform.position, Quaternion.identity, false);
             }
             catch (System.Exception e)
             {
@@ -73,10 +73,10 @@ internal static class Spawner
             : new List<Vector3>();
         float min = Plugin.MinDistance.Value;
         // With no active players, All is true for every point, so any non-truck point qualifies.
-        List<LevelPoint> allPoints = (SemiFunc.LevelPointsGetAll() ?? new List<LevelPoint>()).Where(p => p != null && !p.Truck && players.All(pos => Vector3.Distance(pos, p.transform.position) >= min)).ToList();
-        if (allPoints.Count > 0)
+        List<LevelPoint> farPoints = (SemiFunc.LevelPointsGetAll() ?? new List<LevelPoint>()).Where(p => p != null && !p.Truck && players.All(pos => Vector3.Distance(pos, p.transform.position) >= min)).ToList();
+        if (farPoints.Count > 0)
         {
-            return allPoints[Random.Range(0, allPoints.Count)];
+            return farPoints[Random.Range(0, farPoints.Count)];
         }
 
         // The fallback measures only from the first active player and passes half the minimum, so

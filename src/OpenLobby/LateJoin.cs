@@ -446,7 +446,7 @@ namespace Landafen.OpenLobby
 
             // Reload the level they are actually in.
             Level shop = run.levelCurrent;
-            bool headToTruck = GameAccess.SetDebugLevel(run, shop);
+            bool debugLevelSet = GameAccess.SetDebugLevel(run, shop);
 
             try
             {
@@ -457,7 +457,7 @@ namespace Landafen.OpenLobby
             finally
             {
                 // Only clear the field if it was set here.
-                if (headToTruck) GameAccess.SetDebugLevel(run, null);
+                if (debugLevelSet) GameAccess.SetDebugLevel(run, null);
             }
         }
 

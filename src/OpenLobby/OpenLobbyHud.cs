@@ -94,9 +94,9 @@ internal sealed class OpenLobbyHud : MonoBehaviour
         var textRect = info.rectTransform;
         textRect.anchorMin = Vector2.zero;
         textRect.anchorMax = Vector2.one;
-        // Insets the text by 14 units on every side; the literal -14 in offsetMax matches Padding.
+        // Insets the text by Padding (14 units) on every side.
         textRect.offsetMin = new Vector2(Padding, Padding);
-        textRect.offsetMax = new Vector2(-14f, -14f);
+        textRect.offsetMax = new Vector2(-Padding, -Padding);
 
         toast = LandafenHud.CreateText(canvas, "Marker Note", 26f, new Color(1f, 0.85f, 0.3f));
         var toastRect = toast.rectTransform;

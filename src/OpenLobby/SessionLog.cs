@@ -185,7 +185,7 @@ internal sealed class SessionLog : ILogListener
         {
             // Flushes the disk listeners first, so the search line is on disk before the file is
             // read.
-            foreach (var file in BepInEx.Logging.Logger.Listeners.OfType<DiskLogListener>()) file.LogWriter?.Flush();
+            foreach (var listener in BepInEx.Logging.Logger.Listeners.OfType<DiskLogListener>()) listener.LogWriter?.Flush();
             foreach (string path in Directory.GetFiles(Paths.BepInExRootPath, "LogOutput*.log"))
             {
                 string text;

@@ -213,13 +213,13 @@ public class SacrificeController : MonoBehaviour
         forward.y = 0f;
         forward = forward.sqrMagnitude > 0.0001f ? forward.normalized : Vector3.forward;
         Vector3 center = Center(latchedTo);
-        Vector3 target = center - forward * clingDistance;
-        target.y = center.y - 0.6f;
+        Vector3 holdPosition = center - forward * clingDistance;
+        holdPosition.y = center.y - 0.6f;
 
         // No walking, no gravity, no flying off when the enemy is moved.
         controller.InputDisable(0.2f);
         controller.Kinematic(0.2f);
-        controller.rb.MovePosition(target);
+        controller.rb.MovePosition(holdPosition);
         controller.rb.linearVelocity = Vector3.zero;
     }
 

@@ -12,7 +12,7 @@ namespace Landafen.SacrificeBomb;
 /// </summary>
 internal static class SacrificeNetwork
 {
-    const byte EventCode = (byte)174; // custom Photon event code
+    const byte EventCode = 174; // custom Photon event code
 
     static readonly AccessTools.FieldRef<Enemy, EnemyHealth> HealthOf = AccessTools.FieldRefAccess<Enemy, EnemyHealth>("Health");
     static readonly AccessTools.FieldRef<ParticleScriptExplosion, GameObject> ExplosionPrefab =

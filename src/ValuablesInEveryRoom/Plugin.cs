@@ -200,7 +200,7 @@ internal static class RoomFiller
         int max = System.Math.Max(min, Plugin.MaxPerRoom!.Value);
 
         // Shuffle the rooms so which rooms lose out (when there aren't enough spots) is random.
-        int filled = 0, fillable = 0;
+        int filled = 0, roomsFilled = 0;
         // Sorting on a random key shuffles the eligible rooms once.
         foreach (Module room in rooms.Where(IsEligible).OrderBy(_ => UnityEngine.Random.value))
         {
@@ -216,12 +216,12 @@ internal static class RoomFiller
             {
                 filled += added;
                 // Counts only rooms that actually received at least one valuable.
-                fillable++;
+                roomsFilled++;
                 if (Plugin.LogDetails!.Value) { Plugin.Log.LogInfo(room.name + ": had " + had + ", added " + added + "."); }
             }
         }
 
-        if (filled > 0) { Plugin.Log.LogInfo("Added " + filled + " valuables across " + fillable + " rooms."); }
+        if (filled > 0) { Plugin.Log.LogInfo("Added " + filled + " valuables across " + roomsFilled + " rooms."); }
     }
 
     private static bool IsEligible(Module room)
@@ -272,12 +272,12 @@ internal static class RoomFiller
         (list[index], list[used[level]]) = (list[used[level]], list[index]);
         // Example: used is 3 and index 7 is picked. Entries 7 and 3 swap, the valuable spawns at
         // 3, and used becomes 4.
-        var spawned = list[used[level]];
+        var spot = list[used[level]];
         used[level]++;
 
         // The prefab comes from the same list index as the spot.
         PrefabRef prefab = valuables[level][UnityEngine.Random.Range(0, valuables[level].Count)];
-        SpawnValuable(director, prefab, spawned);
+        SpawnValuable(director, prefab, spot);
         return true;
     }
 }
