@@ -23,8 +23,8 @@ public class HandsOffMyLootTests
 
     GameObject world;
 
-    // A multiplayer run in the shop with its level loaded; the local player's avatar is me.
-    PlayerAvatar World(int localActor, string localName, int me)
+    // A multiplayer run in the shop with its level loaded; the local avatar's view id is localViewId.
+    PlayerAvatar World(int localActor, string localName, int localViewId)
     {
         Network.JoinRoom(localActor, localName, 1, new[] { (1, "Host"), (2, "Bob") }.Where(p => p.Item1 != localActor).ToArray());
         world = new GameObject("World");
@@ -36,7 +36,7 @@ public class HandsOffMyLootTests
         world.AddComponent<LevelGenerator>().Generated = true;
         world.AddComponent<ShopManager>();
         world.AddComponent<StatsManager>();
-        var local = Avatar(me, localActor);
+        var local = Avatar(localViewId, localActor);
         world.AddComponent<PlayerController>().playerAvatarScript = local;
         return local;
     }

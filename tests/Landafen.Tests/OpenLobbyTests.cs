@@ -25,8 +25,8 @@ public class OpenLobbyTests
     static AccessTools.FieldRef<T, F> Ref<T, F>(string name) where T : class => AccessTools.FieldRefAccess<T, F>(name);
     static ref Steamworks.Data.Lobby Lobby => ref Ref<SteamLobbyManager, Steamworks.Data.Lobby>("currentLobby")(SteamLobbyManager.instance);
     static readonly AccessTools.FieldRef<PlayerAvatar, bool> AnimDone = Ref<PlayerAvatar, bool>("levelAnimationCompleted");
-    static Level L(string name) { var l = ScriptableObject.CreateInstance<Level>(); l.name = name; return l; }
-    static readonly Level Truck = L("Truck"), Shop = L("Shop"), Menu = L("Menu");
+    static Level NewLevel(string name) { var l = ScriptableObject.CreateInstance<Level>(); l.name = name; return l; }
+    static readonly Level Truck = NewLevel("Truck"), Shop = NewLevel("Shop"), Menu = NewLevel("Menu");
 
     // The game's managers, kept across loads, and a generated level; this client in a room with
     // Bob (2) and Ann (3, or 1 and host when this client isn't).

@@ -81,7 +81,7 @@ public class ShrinkCartTests
         InCart(cart).AddRange(others);
         StandIn.Engine.RunFrames(10);
         Assert.All(others, o => Assert.Equal(Vector3.one, o.transform.localScale));
-        Destroy(others.Cast<Component>().ToArray());
+        Destroy(others);
     }
 
     [Fact]
